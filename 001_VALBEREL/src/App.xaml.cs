@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VALBEREL
+{
+    public partial class App : Application
+    {
+    }
+}
