@@ -13,17 +13,6 @@ namespace VALBEREL.Services;
 /// </summary>
 public static class ErrorReportService
 {
-    // Env-переменная VALBEREL_API_BASE_URL переопределяет адрес сервера (как в TranscriptionService).
-    private static string ApiBaseUrl
-    {
-        get
-        {
-            var env = Environment.GetEnvironmentVariable("VALBEREL_API_BASE_URL");
-            if (!string.IsNullOrWhiteSpace(env)) return env.TrimEnd('/');
-            return "https://api.voice-service.example";
-        }
-    }
-
     private static readonly string LogFilePath = SettingsService.GetLogFilePath("VALBEREL_debug.log");
     private static readonly string AppVersion = typeof(ErrorReportService).Assembly.GetName().Version?.ToString(3) ?? "unknown";
     private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(10) };
@@ -58,7 +47,7 @@ public static class ErrorReportService
         try
         {
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
-            using var response = await HttpClient.PostAsync(ApiBaseUrl + "/errors/report", content);
+            using var response = await HttpClient.PostAsync(AuthService.ApiBaseUrl + "/errors/report", content);
             Log($"Report {code}: {(int)response.StatusCode}");
         }
         catch (Exception ex)

@@ -178,7 +178,7 @@ public class SettingsService
         try { AppendLog(LogFilePath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] SETTINGS: {message}\n"); } catch { }
     }
 
-    private static T? ReadJson<T>(string path) where T : class
+    internal static T? ReadJson<T>(string path) where T : class
     {
         lock (FileLock)
         {
@@ -195,7 +195,7 @@ public class SettingsService
         }
     }
 
-    private static void WriteJson(string path, object value)
+    internal static void WriteJson(string path, object value)
     {
         lock (FileLock)
         {
