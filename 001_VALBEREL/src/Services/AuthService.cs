@@ -43,11 +43,11 @@ public class AuthService
         }
     }
 
-    public static AuthService Instance { get; } = new();
-
     private static readonly string LogFilePath = SettingsService.GetLogFilePath("VALBEREL_debug.log");
     private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(20) };
     private static string AuthPath => Path.Combine(SettingsService.DataFolder, "auth.json");
+
+    public static AuthService Instance { get; } = new();
 
     public AuthState AuthState { get; private set; }
     public User? CurrentUser => AuthState.User;

@@ -513,6 +513,7 @@ public class TranscriptionService
             if (result?.Success == true)
             {
                 Log($"Chunk {chunkNum}/{totalChunks} OK: \"{result.Text?.Substring(0, Math.Min(50, result.Text?.Length ?? 0))}...\"");
+                _authService.UpdateWeeklyWords(result.WeeklyWordsUsed, result.WeeklyWordsLimit);
                 return new TranscriptionResult { Success = true, Text = result.Text };
             }
             else
@@ -745,6 +746,7 @@ public class TranscriptionService
                 Log($"PROCESSED end: \"{fixedEndShort}\"");
 
                 Log($"Usage: {result.WeeklyWordsUsed}/{result.WeeklyWordsLimit} words this week, {result.RemainingWords} remaining");
+                _authService.UpdateWeeklyWords(result.WeeklyWordsUsed, result.WeeklyWordsLimit);
 
                 return new TranscriptionResult { Success = true, Text = processedText };
             }
@@ -965,6 +967,7 @@ public class TranscriptionService
 
             if (result.Success)
             {
+                _authService.UpdateWeeklyWords(result.WeeklyWordsUsed, result.WeeklyWordsLimit);
                 return new TranscriptionResult { Success = true, Text = result.Text };
             }
             else

@@ -1,0 +1,79 @@
+using NAudio.Wave;
+using VALBEREL.Server;
+using VALBEREL.Services;
+using Xunit;
+
+namespace VALBEREL.Tests;
+
+[Collection("server")]
+public class TranscriptionServiceTests(ServerFixture server)
+{
+    private readonly TranscriptionService _service = new(new SettingsService(), AuthService.Instance);
+    private static AuthService Auth => AuthService.Instance;
+
+    private static byte[] Wav(double seconds)
+    {
+        var ms = new MemoryStream();
+        var samples = new byte[(int)(32000 * seconds)];
+        using (var writer = new WaveFileWriter(ms, new WaveFormat(16000, 16, 1))) writer.Write(samples, 0, samples.Length);
+        return ms.ToArray();
+    }
+
+    private static string Heard(byte[] wav, string seconds) => $"Распознано: wav, {wav.Length} байт, {seconds} с";
+
+    [Fact]
+    public async Task DictationReturnsTranscriptAndRefreshesWeeklyWords()
+    {
+        var email = await server.SignInNewAccountAsync();
+        byte[] one = Wav(1), half = Wav(0.5), two = Wav(2);
+
+        var result = await _service.TranscribeAsync(one);
+        Assert.Equal((true, Heard(one, "1.0")), (result.Success, result.Text));
+        Assert.Equal(server.State.FindAccount(email)!.WeeklyWordsUsed, Auth.CurrentUser!.WeeklyWordsUsed);
+        Assert.Equal("[en] " + Heard(half, "0.5"), (await _service.TranscribeAsync(half, "wav", null, "en")).Text);
+
+        var joined = await _service.TranscribeChunksAsync([one, half, two]);
+        Assert.Equal($"{Heard(one, "1.0")} {Heard(half, "0.5")} {Heard(two, "2.0")}", joined.Text);
+    }
+
+    [Fact]
+    public async Task ExpiredTokenIsRefreshedAndRevokedSessionSignsOut()
+    {
+        await server.SignInNewAccountAsync();
+        var wav = Wav(0.5);
+        var first = Auth.GetAccessToken();
+        server.State.ExpireAccessTokens(); // сервер отвечает 401 → refresh → повтор
+        Assert.True((await _service.TranscribeAsync(wav)).Success);
+        var second = Auth.GetAccessToken();
+        Auth.AuthState.Token!.ExpiresAt = DateTime.UtcNow.AddSeconds(-1); // клиент сам видит истёкший токен
+        Assert.True((await _service.TranscribeAsync(wav)).Success);
+        Assert.Equal(3, new[] { first, second, Auth.GetAccessToken() }.Distinct().Count());
+
+        Environment.SetEnvironmentVariable("VALBEREL_API_BASE_URL", "http://127.0.0.1:1");
+        try { Assert.False(await Auth.RefreshTokenAsync()); }
+        finally { Environment.SetEnvironmentVariable("VALBEREL_API_BASE_URL", server.Server.BaseUrl); }
+        Assert.True(Auth.IsAuthenticated); // временный сбой: старый токен остаётся
+
+        Auth.AuthState.Token!.RefreshToken = "revoked";
+        server.State.ExpireAccessTokens();
+        Assert.Equal("Сессия истекла. Пожалуйста, войдите снова.", (await _service.TranscribeAsync(wav)).Error);
+        Assert.False(Auth.IsAuthenticated);
+        Assert.Equal("Требуется авторизация для использования транскрипции", (await _service.TranscribeAsync(wav)).Error);
+    }
+
+    [Fact]
+    public async Task TextEndpointsCommandModeAndWeeklyLimit()
+    {
+        var email = await server.SignInNewAccountAsync();
+        var wav = Wav(0.5);
+        Assert.Equal("Ну это хорошо", await _service.PostProcessTextAsync("Ну э это это хорошо", "neutral"));
+        Assert.Equal("[English] Привет", await _service.TranslateArbitraryTextAsync("Привет", "English"));
+        Assert.Equal("Выделенный текст — " + Heard(wav, "0.5"), (await _service.ProcessCommandAsync(wav, "wav", "Выделенный текст")).Text);
+
+        server.State.FindAccount(email)!.WeeklyWordsUsed = ServerState.FreeWeeklyWords;
+        Assert.Equal("Достигнут лимит слов на неделю. Обновите тариф для продолжения.", (await _service.TranscribeAsync(wav)).Error);
+
+        server.State.ExpireAccessTokens(); // сервер отказывает — пост-обработка отдаёт сырой текст
+        Assert.Equal("Ну э это хорошо", await _service.PostProcessTextAsync("Ну э это хорошо", "neutral"));
+    }
+}
