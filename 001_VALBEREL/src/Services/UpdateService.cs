@@ -22,7 +22,10 @@ namespace VALBEREL.Services
         private const string PendingUpdateFileName = "pending-update.txt";
 
         // Multiple update servers, tried in order.
-        private static readonly string[] ManifestUrls = new[]
+        // Env-переменная VALBEREL_API_BASE_URL заменяет их своим сервером (как в TranscriptionService).
+        private static string[] ManifestUrls =>
+            Environment.GetEnvironmentVariable("VALBEREL_API_BASE_URL") is string env && !string.IsNullOrWhiteSpace(env)
+            ? new[] { env.TrimEnd('/') + "/updates/app/manifest.json" } : new[]
         {
             "https://updates.example/app/manifest.json",
             "https://api.example/updates/app/manifest.json",
