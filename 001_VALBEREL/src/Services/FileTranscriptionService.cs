@@ -28,7 +28,9 @@ namespace VALBEREL.Services
         private static readonly string LogFilePath =
             SettingsService.GetLogFilePath("VALBEREL_debug.log");
 
-        private const string ApiBaseUrl = "https://api.speech-service.example";
+        // Env-переменная VALBEREL_API_BASE_URL переопределяет адрес сервера (как в TranscriptionService).
+        private static string ApiBaseUrl => Environment.GetEnvironmentVariable("VALBEREL_API_BASE_URL") is string env
+            && !string.IsNullOrWhiteSpace(env) ? env.TrimEnd('/') : "https://api.speech-service.example";
         private readonly HttpClient _httpClient;
         // Клиент без системного прокси (UseProxy=false), fail-fast ConnectTimeout 6s.
         private readonly HttpClient _directHttpClient;
