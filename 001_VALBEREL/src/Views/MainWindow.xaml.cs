@@ -1603,7 +1603,7 @@ namespace VALBEREL.Views
 
         private void LoadClipboardHistory()
         {
-            var all = ClipboardHistory?.History?.Where(c => c.Source == ClipboardEntrySource.Transcription && !c.IsFailed).ToList() ?? new List<ClipboardEntry>();
+            var all = ClipboardHistory?.History?.Where(c => c.Source == ClipboardSource.Transcription && !c.IsFailed).ToList() ?? new List<ClipboardEntry>();
             var query = ClipboardSearchBox?.Text?.Trim() ?? "";
             var filtered = query.Length == 0
                 ? all

@@ -1,0 +1,37 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows;
+
+namespace VALBEREL.Services;
+
+/// <summary>
+/// Копирование текста в буфер обмена с повторами: другая программа может ненадолго держать буфер открытым.
+/// </summary>
+public static class ClipboardCopyService
+{
+    private const int Attempts = 5;
+
+    /// <summary>false — буфер так и остался занят (причина в логе).</summary>
+    public static bool TryCopyText(string text)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try
+            {
+                Clipboard.SetText(text);
+                return true;
+            }
+            catch (ExternalException ex)
+            {
+                if (attempt == Attempts)
+                {
+                    SettingsService.AppendLog(SettingsService.GetLogFilePath("VALBEREL_debug.log"),
+                        $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] CLIPBOARD: не удалось скопировать: {ex.Message}\n");
+                    return false;
+                }
+                Thread.Sleep(50 * attempt);
+            }
+        }
+    }
+}
