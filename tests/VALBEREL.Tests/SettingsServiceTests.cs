@@ -4,6 +4,7 @@ using Xunit;
 
 namespace VALBEREL.Tests;
 
+[Collection("server")] // settings.json общий с тестами синхронизации
 public class SettingsServiceTests
 {
     private static string SettingsPath => Path.Combine(TestEnvironment.DataHome, "Valberel", "settings.json");

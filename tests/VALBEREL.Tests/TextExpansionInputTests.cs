@@ -1,3 +1,4 @@
+using System.Globalization;
 using VALBEREL.Models;
 using VALBEREL.Services;
 using Xunit;
@@ -45,5 +46,30 @@ public class TextExpansionInputTests
         Type(state, ";ad");
         state.Process(TextExpansionInputAction.Reset, null, 1000, 1, new[] { Item });
         Assert.Null(Type(state, "r"));
+    }
+
+    [Fact]
+    public void MatchExpandsToWindowsTextWithPlaceholdersAndCaretElseCommonText()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+        try
+        {
+            var now = new DateTime(2024, 3, 5, 9, 7, 0);
+            var item = new TextExpansionItem
+            {
+                Trigger = ";sig", ExpandedText = "общий",
+                ExpandedTextWindows = "{date} {time} ({weekday}, {day}.{month}.{year} {hour}:{minute})\r\nИтог: {cursor}!{clipboard}{cursor}"
+            };
+            var match = Type(new TextExpansionInputState(), "ok ;sig", item: item)!.Value;
+            Assert.Equal(new TextExpansionTyping(4, "05.03.2024 09:07 (вторник, 05.03.2024 09:07)\nИтог: !буфер\n👍", 8),
+                TextExpansionService.Expand(match, now, () => "буфер\r\n👍"));
+
+            item.ExpandedTextWindows = "";
+            item.ExpandedText = "{datetime}";
+            Assert.Equal(new TextExpansionTyping(4, "05.03.2024 09:07", 0),
+                TextExpansionService.Expand(match, now, () => throw new InvalidOperationException("буфер не нужен")));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 }

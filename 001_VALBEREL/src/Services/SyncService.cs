@@ -19,7 +19,8 @@ namespace VALBEREL.Services
     {
         private static SyncService? _instance;
         private static readonly string LogFilePath = SettingsService.GetLogFilePath("VALBEREL_sync.log");
-        private const string BaseUrl = "https://api.dictation-sync.example";
+        // Env-переменная VALBEREL_API_BASE_URL переопределяет адрес сервера, как в TranscriptionService.
+        private static string BaseUrl => Environment.GetEnvironmentVariable("VALBEREL_API_BASE_URL") is { } env && !string.IsNullOrWhiteSpace(env) ? env.TrimEnd('/') : "https://api.dictation-sync.example";
         private readonly AuthService _authService;
         private SettingsService _settingsService;
         private readonly DictionaryService _dictionaryService;
@@ -57,7 +58,6 @@ namespace VALBEREL.Services
         {
             if (!_authService.IsAuthenticated) return;
             Log("PullAll started");
-            await PushTextExpansionsAsync();
             await PullSettingsAsync();
             await PullDictionaryAsync();
             await PullSnippetsAsync();
