@@ -18,7 +18,7 @@ public partial class Settings
     public int SoundVolume { get; set; } = 50;
     public bool SendErrorReports { get; set; } = true;
     public string Theme { get; set; } = "Dark";
-    public string InterfaceLanguage { get; set; } = "ru";
+    public string? InterfaceLanguage { get; set; } // null — ещё не выбран (первый запуск)
 
     // Распознавание
     public string RecognitionLanguage { get; set; } = "Russian";

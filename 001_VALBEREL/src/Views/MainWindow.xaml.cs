@@ -717,7 +717,7 @@ namespace VALBEREL.Views
             }
         }
 
-        private string FormatHotkey(Key key, ModifierKeys modifiers)
+        internal static string FormatHotkey(Key key, ModifierKeys modifiers)
         {
             var parts = new List<string>();
             if (modifiers.HasFlag(ModifierKeys.Control)) parts.Add("Ctrl");
@@ -728,7 +728,7 @@ namespace VALBEREL.Views
             return string.Join("+", parts);
         }
 
-        private static string MigrateRecognitionLanguage(string language)
+        internal static string MigrateRecognitionLanguage(string language)
         {
             Dictionary<string, string> enumToNative = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
