@@ -3,6 +3,7 @@ using Xunit;
 
 namespace VALBEREL.Tests;
 
+[Collection("server")] // общий файл с тестом повтора диктовки
 public class ClipboardHistoryServiceTests
 {
     [Fact]

@@ -12,6 +12,9 @@ public partial class Settings
     public bool AutoStart { get; set; }
     public bool ShowOverlay { get; set; } = true;
     public bool HideOverlayWhenIdle { get; set; }
+    public string OverlayDockEdge { get; set; } = "bottom"; // край экрана мини-бара записи
+    public double? OverlayAnchorX { get; set; }             // место, куда мини-бар перетащили (null — у края по умолчанию)
+    public double? OverlayAnchorY { get; set; }
     public int OverlayDuration { get; set; } = 1500;
     public bool PlaySoundOnStart { get; set; } = true;
     public bool PlaySoundOnStop { get; set; } = true;

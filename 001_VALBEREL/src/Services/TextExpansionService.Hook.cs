@@ -13,8 +13,8 @@ public partial class TextExpansionService
 {
     private static readonly string LogFilePath = SettingsService.GetLogFilePath("VALBEREL_textexpansion.log");
 
-    private const int WH_KEYBOARD_LL = 13, WM_KEYDOWN = 0x0100, WM_SYSKEYDOWN = 0x0104;
-    private const uint LLKHF_INJECTED = 0x10, INPUT_KEYBOARD = 1, KEYEVENTF_KEYUP = 0x2, KEYEVENTF_UNICODE = 0x4;
+    internal const int WH_KEYBOARD_LL = 13, WM_KEYDOWN = 0x0100, WM_SYSKEYDOWN = 0x0104;
+    internal const uint LLKHF_INJECTED = 0x10, INPUT_KEYBOARD = 1, KEYEVENTF_KEYUP = 0x2, KEYEVENTF_UNICODE = 0x4;
     private const ushort VK_BACK = 0x08, VK_RETURN = 0x0D, VK_LEFT = 0x25;
 
     private readonly TextExpansionInputState _input = new();
@@ -89,7 +89,7 @@ public partial class TextExpansionService
             : (TextExpansionInputAction.Reset, null);
     }
 
-    private static bool IsDown(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
+    internal static bool IsDown(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
 
     private void TypeExpansion(TextExpansionMatch match)
     {
@@ -99,8 +99,7 @@ public partial class TextExpansionService
         foreach (char c in typing.Text) AddKey(inputs, c == '\n' ? VK_RETURN : (ushort)0, c);
         for (int i = 0; i < typing.CaretLeft; i++) AddKey(inputs, VK_LEFT);
 
-        uint sent = SendInput((uint)inputs.Count, inputs.ToArray(), Marshal.SizeOf<INPUT>());
-        if (sent != inputs.Count) Log($"SendInput sent {sent} of {inputs.Count}: {Marshal.GetLastWin32Error()}");
+        Send(inputs);
         CountUse(match.Item);
         Log($"Expanded \"{match.Item.Trigger}\" ({typing.Text.Length} chars)");
     }
@@ -119,6 +118,29 @@ public partial class TextExpansionService
         }
     }
 
+    // Вставка продиктованного текста (DictationController): набор текста и сочетание Ctrl+клавиша (Ctrl+V, Ctrl+C)
+    internal static void TypeText(string text)
+    {
+        var inputs = new List<INPUT>();
+        foreach (char c in text) AddKey(inputs, c == '\n' ? VK_RETURN : (ushort)0, c);
+        Send(inputs);
+    }
+
+    internal static void PressCtrl(ushort vk)
+    {
+        INPUT Ctrl(uint up) => new() { type = INPUT_KEYBOARD, u = new InputUnion { ki = new KEYBDINPUT { wVk = 0x11, dwFlags = up } } };
+        var inputs = new List<INPUT> { Ctrl(0) };
+        AddKey(inputs, vk);
+        inputs.Add(Ctrl(KEYEVENTF_KEYUP));
+        Send(inputs);
+    }
+
+    private static void Send(List<INPUT> inputs)
+    {
+        uint sent = SendInput((uint)inputs.Count, inputs.ToArray(), Marshal.SizeOf<INPUT>());
+        if (sent != inputs.Count) Log($"SendInput sent {sent} of {inputs.Count}: {Marshal.GetLastWin32Error()}");
+    }
+
     // Нажатие и отпускание: виртуальная клавиша или (vk = 0) символ Unicode
     private static void AddKey(List<INPUT> inputs, ushort vk, char c = '\0')
     {
@@ -127,10 +149,10 @@ public partial class TextExpansionService
             inputs.Add(new INPUT { type = INPUT_KEYBOARD, u = new InputUnion { ki = new KEYBDINPUT { wVk = vk, wScan = vk == 0 ? c : (ushort)0, dwFlags = flags | up } } });
     }
 
-    private delegate IntPtr LowLevelKeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
+    internal delegate IntPtr LowLevelKeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct KBDLLHOOKSTRUCT { public uint vkCode, scanCode, flags, time; public IntPtr dwExtraInfo; }
+    internal struct KBDLLHOOKSTRUCT { public uint vkCode, scanCode, flags, time; public IntPtr dwExtraInfo; }
 
     [StructLayout(LayoutKind.Sequential)]
     private struct INPUT { public uint type; public InputUnion u; }
@@ -146,17 +168,17 @@ public partial class TextExpansionService
     private struct KEYBDINPUT { public ushort wVk, wScan; public uint dwFlags, time; public IntPtr dwExtraInfo; }
 
     [DllImport("user32.dll", SetLastError = true)]
-    private static extern IntPtr SetWindowsHookEx(int idHook, LowLevelKeyboardProc lpfn, IntPtr hMod, uint dwThreadId);
+    internal static extern IntPtr SetWindowsHookEx(int idHook, LowLevelKeyboardProc lpfn, IntPtr hMod, uint dwThreadId);
     [DllImport("user32.dll")]
-    private static extern bool UnhookWindowsHookEx(IntPtr hhk);
+    internal static extern bool UnhookWindowsHookEx(IntPtr hhk);
     [DllImport("user32.dll")]
-    private static extern IntPtr CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
+    internal static extern IntPtr CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern IntPtr GetModuleHandle(string? lpModuleName);
+    internal static extern IntPtr GetModuleHandle(string? lpModuleName);
     [DllImport("user32.dll")]
-    private static extern IntPtr GetForegroundWindow();
+    internal static extern IntPtr GetForegroundWindow();
     [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
+    internal static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
     [DllImport("user32.dll")]
     private static extern IntPtr GetKeyboardLayout(uint idThread);
     [DllImport("user32.dll")]

@@ -548,9 +548,10 @@ public class TranscriptionService
                statusCode == HttpStatusCode.TooManyRequests;
     }
 
-    public async Task<TranscriptionResult> TranscribeAsync(byte[] audioData, string audioFormat = "wav", string? prompt = null, string? translateTo = null)
+    public async Task<TranscriptionResult> TranscribeAsync(byte[] audioData, string audioFormat = "wav", string? prompt = null, string? translateTo = null, ToneStyle? toneStyle = null)
     {
         var settings = _settingsService.LoadSettings();
+        if (toneStyle != null) settings.ToneStyle = toneStyle.Value; // стиль программы, в которую диктуют (PerAppStyles)
         var maxRetries = Math.Max(0, settings.TranscriptionRetryCount);
         var attempt = 0;
 

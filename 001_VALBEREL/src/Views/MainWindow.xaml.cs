@@ -1561,6 +1561,7 @@ namespace VALBEREL.Views
             if (_isSelectMode) return;
             if (sender is Border border && border.DataContext is HistoryItem item && !item.IsFailed)
             {
+                if (e.ClickCount == 2) { (Application.Current as App)?.OpenTextProcessor(item.Text); return; }
                 ToggleAccordion(border, "HistoryItemText", ref _expandedHistoryText);
             }
         }
@@ -2024,6 +2025,12 @@ namespace VALBEREL.Views
                 if (TryCopyText(text))
                     ShowCopiedFeedback(btn);
             }
+        }
+
+        private void PostProcessHistoryItem_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is Button btn && btn.Tag is string text && !string.IsNullOrEmpty(text))
+                (Application.Current as App)?.OpenTextProcessor(text);
         }
 
         private bool TryCopyText(string text)

@@ -119,6 +119,7 @@ namespace VALBEREL.Views
             Width = IdleWidth;
             Height = IdleHeight;
             PositionWindow();
+            _anchorLoaded = false; // колбэки Load… задаются после конструктора: сохранённые край и место читаются при первом Show
             UpdateBorderStyle(false);
             Opacity = 1;
             Visibility = Visibility.Visible;
@@ -459,6 +460,7 @@ namespace VALBEREL.Views
 
                 ApplyOrientationLayout();
                 var (length, thickness) = GetTargetSize(state);
+                if (!_dragging) ApplyAnchor(); // место могло только что загрузиться, а размер — не измениться
                 bool isActiveState = state != OverlayState.Idle;
 
                 // Active -> idle: the idle style is applied only after the size animation finishes.

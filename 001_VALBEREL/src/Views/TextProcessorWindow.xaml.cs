@@ -171,6 +171,17 @@ namespace VALBEREL.Views
             Activate();
         }
 
+        /// <summary>Точка входа из настроек: «Изменить» — редактор промпта встроенного стиля tone, «Создать стиль…» — новый таб (tone = null).</summary>
+        public void OpenStyleEditor(string? tone, string? title)
+        {
+            ShowFor("");
+            if (tone == null) { OpenEditor(null); return; }
+            var overrides = _settings?.LoadSettings()?.BuiltinToneOverrides;
+            // Скрытый встроенный таб в списке отсутствует — редактор открывается для него отдельно
+            OpenBuiltinEditor(_tabs.FirstOrDefault(t => t.Tone == tone)
+                ?? new TabDef { Key = tone, Title = title ?? tone, Tone = tone, Prompt = overrides != null && overrides.TryGetValue(tone, out var o) ? o : null });
+        }
+
         private void Minimize_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
 
         private void Header_MouseDown(object sender, MouseButtonEventArgs e)
