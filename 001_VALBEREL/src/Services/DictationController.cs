@@ -156,7 +156,7 @@ public sealed class DictationController : IDisposable
 
     private TextProcessorWindow NewTextProcessor() => new(
         (text, tone, prompt, filter, sameLanguage, dontChangeMeaning, extraRules) => _transcription.PostProcessTextAsync(
-            text, tone, _settingsService.LoadSettings().InterfaceLanguage, prompt, filter, sameLanguage, dontChangeMeaning, extraRules),
+            text, tone, _settingsService.LoadSettings().InterfaceLanguage ?? "ru", prompt, filter, sameLanguage, dontChangeMeaning, extraRules),
         (text, language, literal) => _transcription.TranslateArbitraryTextAsync(text, language, literal)!,
         text => _ = InsertAsync(text, _lastTarget), // «Заменить» — туда же, куда ушла диктовка
         _settingsService);
