@@ -32,17 +32,6 @@ public class AuthState
 /// </summary>
 public class AuthService
 {
-    // Env-переменная VALBEREL_API_BASE_URL переопределяет адрес сервера (как в TranscriptionService).
-    internal static string ApiBaseUrl
-    {
-        get
-        {
-            var env = Environment.GetEnvironmentVariable("VALBEREL_API_BASE_URL");
-            if (!string.IsNullOrWhiteSpace(env)) return env.TrimEnd('/');
-            return "https://api.voice-service.example";
-        }
-    }
-
     private static readonly string LogFilePath = SettingsService.GetLogFilePath("VALBEREL_debug.log");
     private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(20) };
     private static string AuthPath => Path.Combine(SettingsService.DataFolder, "auth.json");
@@ -150,7 +139,7 @@ public class AuthService
     private static async Task<(HttpStatusCode, JObject?)> PostAsync(string path, object body)
     {
         using var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-        using var response = await HttpClient.PostAsync(ApiBaseUrl + path, content);
+        using var response = await HttpClient.PostAsync(TranscriptionService.ApiBaseUrl + path, content);
         var text = await response.Content.ReadAsStringAsync();
         // Тело может быть HTML от шлюза — JSON разбираем, только если оно похоже на объект.
         return (response.StatusCode, text.TrimStart().StartsWith("{") ? JObject.Parse(text) : null);

@@ -47,7 +47,7 @@ public static class ErrorReportService
         try
         {
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
-            using var response = await HttpClient.PostAsync(AuthService.ApiBaseUrl + "/errors/report", content);
+            using var response = await HttpClient.PostAsync(TranscriptionService.ApiBaseUrl + "/errors/report", content);
             Log($"Report {code}: {(int)response.StatusCode}");
         }
         catch (Exception ex)

@@ -29,8 +29,7 @@ namespace VALBEREL.Services
             SettingsService.GetLogFilePath("VALBEREL_debug.log");
 
         // Env-переменная VALBEREL_API_BASE_URL переопределяет адрес сервера (как в TranscriptionService).
-        private static string ApiBaseUrl => Environment.GetEnvironmentVariable("VALBEREL_API_BASE_URL") is string env
-            && !string.IsNullOrWhiteSpace(env) ? env.TrimEnd('/') : "https://api.speech-service.example";
+        private static string ApiBaseUrl => TranscriptionService.ApiBaseUrlOverride ?? "https://api.speech-service.example";
         private readonly HttpClient _httpClient;
         // Клиент без системного прокси (UseProxy=false), fail-fast ConnectTimeout 6s.
         private readonly HttpClient _directHttpClient;

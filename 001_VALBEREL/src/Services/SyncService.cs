@@ -20,7 +20,7 @@ namespace VALBEREL.Services
         private static SyncService? _instance;
         private static readonly string LogFilePath = SettingsService.GetLogFilePath("VALBEREL_sync.log");
         // Env-переменная VALBEREL_API_BASE_URL переопределяет адрес сервера, как в TranscriptionService.
-        private static string BaseUrl => Environment.GetEnvironmentVariable("VALBEREL_API_BASE_URL") is { } env && !string.IsNullOrWhiteSpace(env) ? env.TrimEnd('/') : "https://api.dictation-sync.example";
+        private static string BaseUrl => TranscriptionService.ApiBaseUrlOverride ?? "https://api.dictation-sync.example";
         private readonly AuthService _authService;
         private SettingsService _settingsService;
         private readonly DictionaryService _dictionaryService;

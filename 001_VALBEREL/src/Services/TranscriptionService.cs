@@ -15,13 +15,16 @@ namespace VALBEREL.Services;
 public class TranscriptionService
 {
     // Env-переменная VALBEREL_API_BASE_URL переопределяет адрес сервера (для локального тестирования).
-    private static string ApiBaseUrl
+    internal static string ApiBaseUrl => ApiBaseUrlOverride ?? "https://api.voice-service.example";
+
+    // Тот же адрес из env-переменной для остальных клиентов сервера (синхронизация, файлы, обновления); null — не задан.
+    internal static string? ApiBaseUrlOverride
     {
         get
         {
             var env = Environment.GetEnvironmentVariable("VALBEREL_API_BASE_URL");
             if (!string.IsNullOrWhiteSpace(env)) return env.TrimEnd('/');
-            return "https://api.voice-service.example";
+            return null;
         }
     }
 

@@ -24,8 +24,8 @@ namespace VALBEREL.Services
         // Multiple update servers, tried in order.
         // Env-переменная VALBEREL_API_BASE_URL заменяет их своим сервером (как в TranscriptionService).
         private static string[] ManifestUrls =>
-            Environment.GetEnvironmentVariable("VALBEREL_API_BASE_URL") is string env && !string.IsNullOrWhiteSpace(env)
-            ? new[] { env.TrimEnd('/') + "/updates/app/manifest.json" } : new[]
+            TranscriptionService.ApiBaseUrlOverride is string api
+            ? new[] { api + "/updates/app/manifest.json" } : new[]
         {
             "https://updates.example/app/manifest.json",
             "https://api.example/updates/app/manifest.json",
