@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
 
@@ -38,13 +37,7 @@ namespace VALBEREL.Views
 
         private void ShowHotkey()
         {
-            var parts = new List<string>();
-            if (SelectedModifiers.HasFlag(ModifierKeys.Control)) parts.Add("Ctrl");
-            if (SelectedModifiers.HasFlag(ModifierKeys.Alt)) parts.Add("Alt");
-            if (SelectedModifiers.HasFlag(ModifierKeys.Shift)) parts.Add("Shift");
-            if (SelectedModifiers.HasFlag(ModifierKeys.Windows)) parts.Add("Win");
-            parts.Add(SelectedKey.ToString());
-            HotkeyText.Text = SelectedKey == Key.None ? "Не назначена" : string.Join("+", parts);
+            HotkeyText.Text = SelectedKey == Key.None ? "Не назначена" : MainWindow.FormatHotkey(SelectedKey, SelectedModifiers);
         }
 
         private void SaveButton_Click(object sender, RoutedEventArgs e)
