@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Newtonsoft.Json;
 
 namespace VALBEREL.Services;
 
@@ -26,17 +25,7 @@ public partial class ClipboardHistoryService
 
     public ClipboardHistoryService()
     {
-        List<ClipboardEntry>? saved = null;
-        try
-        {
-            if (File.Exists(HistoryPath))
-                saved = JsonConvert.DeserializeObject<List<ClipboardEntry>>(File.ReadAllText(HistoryPath));
-        }
-        catch (Exception ex)
-        {
-            Log($"Не удалось прочитать историю буфера: {ex.Message}");
-        }
-        _history = saved ?? new List<ClipboardEntry>();
+        _history = SettingsService.ReadJson<List<ClipboardEntry>>(HistoryPath) ?? new List<ClipboardEntry>();
         StartListener();
     }
 
@@ -110,11 +99,7 @@ public partial class ClipboardHistoryService
         EntryAdded?.Invoke(entry);
     }
 
-    private void Save()
-    {
-        Directory.CreateDirectory(SettingsService.DataFolder);
-        File.WriteAllText(HistoryPath, JsonConvert.SerializeObject(_history, Formatting.Indented));
-    }
+    private void Save() => SettingsService.WriteJson(HistoryPath, _history);
 
     private static void Log(string message)
     {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Newtonsoft.Json;
 using VALBEREL.Models;
 
 namespace VALBEREL.Services;
@@ -26,17 +25,7 @@ public class RetryQueueService
 
     internal RetryQueueService()
     {
-        List<RetryQueueItem>? saved = null;
-        try
-        {
-            if (File.Exists(QueuePath))
-                saved = JsonConvert.DeserializeObject<List<RetryQueueItem>>(File.ReadAllText(QueuePath));
-        }
-        catch (Exception ex)
-        {
-            Log($"Не удалось прочитать очередь повторов: {ex.Message}");
-        }
-        _queue = saved ?? new List<RetryQueueItem>();
+        _queue = SettingsService.ReadJson<List<RetryQueueItem>>(QueuePath) ?? new List<RetryQueueItem>();
     }
 
     public List<RetryQueueItem> GetQueue()
@@ -93,11 +82,7 @@ public class RetryQueueService
     /// <summary>Полный путь к сохранённой записи (для повтора).</summary>
     public string GetAudioPath(RetryQueueItem item) => Path.Combine(AudioFolder, item.AudioFileName);
 
-    private void Save()
-    {
-        Directory.CreateDirectory(SettingsService.DataFolder);
-        File.WriteAllText(QueuePath, JsonConvert.SerializeObject(_queue, Formatting.Indented));
-    }
+    private void Save() => SettingsService.WriteJson(QueuePath, _queue);
 
     private static void Log(string message)
     {
