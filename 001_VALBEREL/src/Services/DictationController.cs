@@ -426,16 +426,7 @@ public sealed class DictationController : IDisposable
         uint before = GetClipboardSequenceNumber();
         TextExpansionService.PressCtrl(VK_C);
         for (int i = 0; i < 25 && GetClipboardSequenceNumber() == before; i++) await Task.Delay(20);
-        if (GetClipboardSequenceNumber() == before) return "";
-        try
-        {
-            return Clipboard.ContainsText() ? Clipboard.GetText() : "";
-        }
-        catch (ExternalException ex)
-        {
-            Log("Clipboard read error: " + ex.Message);
-            return "";
-        }
+        return GetClipboardSequenceNumber() == before ? "" : TextExpansionService.ReadClipboard();
     }
 
     // Ctrl/Shift/Alt/Win горячей клавиши ещё держат — окно получило бы не Ctrl+V, а другое сочетание (ждём до 2 с)

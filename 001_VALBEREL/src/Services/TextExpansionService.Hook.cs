@@ -96,7 +96,7 @@ public partial class TextExpansionService
         var typing = Expand(match, DateTime.Now, ReadClipboard);
         var inputs = new List<INPUT>();
         for (int i = 0; i < typing.Backspaces; i++) AddKey(inputs, VK_BACK);
-        foreach (char c in typing.Text) AddKey(inputs, c == '\n' ? VK_RETURN : (ushort)0, c);
+        AddText(inputs, typing.Text);
         for (int i = 0; i < typing.CaretLeft; i++) AddKey(inputs, VK_LEFT);
 
         Send(inputs);
@@ -104,7 +104,7 @@ public partial class TextExpansionService
         Log($"Expanded \"{match.Item.Trigger}\" ({typing.Text.Length} chars)");
     }
 
-    private static string ReadClipboard()
+    internal static string ReadClipboard()
     {
         try
         {
@@ -122,7 +122,7 @@ public partial class TextExpansionService
     internal static void TypeText(string text)
     {
         var inputs = new List<INPUT>();
-        foreach (char c in text) AddKey(inputs, c == '\n' ? VK_RETURN : (ushort)0, c);
+        AddText(inputs, text);
         Send(inputs);
     }
 
@@ -139,6 +139,12 @@ public partial class TextExpansionService
     {
         uint sent = SendInput((uint)inputs.Count, inputs.ToArray(), Marshal.SizeOf<INPUT>());
         if (sent != inputs.Count) Log($"SendInput sent {sent} of {inputs.Count}: {Marshal.GetLastWin32Error()}");
+    }
+
+    // Текст символами Unicode, перевод строки — Enter
+    private static void AddText(List<INPUT> inputs, string text)
+    {
+        foreach (char c in text) AddKey(inputs, c == '\n' ? VK_RETURN : (ushort)0, c);
     }
 
     // Нажатие и отпускание: виртуальная клавиша или (vk = 0) символ Unicode
