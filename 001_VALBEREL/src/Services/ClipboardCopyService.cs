@@ -7,6 +7,7 @@ namespace VALBEREL.Services;
 
 /// <summary>
 /// Копирование текста в буфер обмена с повторами: другая программа может ненадолго держать буфер открытым.
+/// Чтение текста из буфера.
 /// </summary>
 public static class ClipboardCopyService
 {
@@ -26,12 +27,29 @@ public static class ClipboardCopyService
             {
                 if (attempt == Attempts)
                 {
-                    SettingsService.AppendLog(SettingsService.GetLogFilePath("VALBEREL_debug.log"),
-                        $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] CLIPBOARD: не удалось скопировать: {ex.Message}\n");
+                    Log("не удалось скопировать: " + ex.Message);
                     return false;
                 }
                 Thread.Sleep(50 * attempt);
             }
         }
     }
+
+    /// <summary>Текст из буфера обмена; нет текста или буфер занят другой программой — пустая строка.</summary>
+    public static string ReadText()
+    {
+        try
+        {
+            return Clipboard.ContainsText() ? Clipboard.GetText() : "";
+        }
+        catch (ExternalException ex)
+        {
+            Log("не удалось прочитать: " + ex.Message);
+            return "";
+        }
+    }
+
+    private static void Log(string message) =>
+        SettingsService.AppendLog(SettingsService.GetLogFilePath("VALBEREL_debug.log"),
+            $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] CLIPBOARD: {message}\n");
 }

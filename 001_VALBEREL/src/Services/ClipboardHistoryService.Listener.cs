@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Windows;
 using System.Windows.Interop;
 
 namespace VALBEREL.Services;
@@ -40,17 +39,7 @@ public partial class ClipboardHistoryService
     private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
         if (msg == WM_CLIPBOARDUPDATE && !IsOwnClipboardWrite())
-        {
-            try
-            {
-                if (Clipboard.ContainsText())
-                    AddUserCopy(Clipboard.GetText());
-            }
-            catch (ExternalException ex)
-            {
-                Log($"Буфер обмена занят другой программой: {ex.Message}");
-            }
-        }
+            AddUserCopy(ClipboardCopyService.ReadText()); // пустой текст в историю не попадает
         return IntPtr.Zero;
     }
 

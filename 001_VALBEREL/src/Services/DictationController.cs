@@ -426,7 +426,7 @@ public sealed class DictationController : IDisposable
         uint before = GetClipboardSequenceNumber();
         TextExpansionService.PressCtrl(VK_C);
         for (int i = 0; i < 25 && GetClipboardSequenceNumber() == before; i++) await Task.Delay(20);
-        return GetClipboardSequenceNumber() == before ? "" : TextExpansionService.ReadClipboard();
+        return GetClipboardSequenceNumber() == before ? "" : ClipboardCopyService.ReadText();
     }
 
     // Ctrl/Shift/Alt/Win горячей клавиши ещё держат — окно получило бы не Ctrl+V, а другое сочетание (ждём до 2 с)

@@ -93,7 +93,7 @@ public partial class TextExpansionService
 
     private void TypeExpansion(TextExpansionMatch match)
     {
-        var typing = Expand(match, DateTime.Now, ReadClipboard);
+        var typing = Expand(match, DateTime.Now, ClipboardCopyService.ReadText);
         var inputs = new List<INPUT>();
         for (int i = 0; i < typing.Backspaces; i++) AddKey(inputs, VK_BACK);
         AddText(inputs, typing.Text);
@@ -102,20 +102,6 @@ public partial class TextExpansionService
         Send(inputs);
         CountUse(match.Item);
         Log($"Expanded \"{match.Item.Trigger}\" ({typing.Text.Length} chars)");
-    }
-
-    internal static string ReadClipboard()
-    {
-        try
-        {
-            return System.Windows.Clipboard.ContainsText() ? System.Windows.Clipboard.GetText() : "";
-        }
-        catch (ExternalException ex)
-        {
-            // Буфер обмена занят другой программой
-            Log("Clipboard read error: " + ex.Message);
-            return "";
-        }
     }
 
     // Вставка продиктованного текста (DictationController): набор текста и сочетание Ctrl+клавиша (Ctrl+V, Ctrl+C)
