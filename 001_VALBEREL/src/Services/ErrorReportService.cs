@@ -16,7 +16,7 @@ public static class ErrorReportService
     private static readonly string LogFilePath = SettingsService.GetLogFilePath("VALBEREL_debug.log");
     private static readonly string AppVersion = typeof(ErrorReportService).Assembly.GetName().Version?.ToString(3) ?? "unknown";
     private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(10) };
-    private static volatile bool _enabled = new SettingsService().LoadSettings().SendErrorReports;
+    private static volatile bool _enabled = true; // App задаёт из Settings.SendErrorReports при запуске
 
     public static void SetEnabled(bool enabled) => _enabled = enabled;
 
