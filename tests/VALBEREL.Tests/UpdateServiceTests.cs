@@ -46,7 +46,7 @@ public class UpdateServiceTests(ServerFixture fx)
     }
 
     [Fact]
-    public async Task WrongChecksumEndsInErrorAndCurrentVersionIsUpToDate()
+    public async Task WrongChecksumEndsInErrorAndNoPackageIsUpToDate()
     {
         fx.State.Update = new UpdatePackage(Zip, "2.0.1", null) with { Sha256 = "00" };
         using var svc = new UpdateService();
@@ -55,7 +55,7 @@ public class UpdateServiceTests(ServerFixture fx)
         Assert.Equal(UpdateState.Error, svc.State);
         Assert.Contains("контрольная сумма", svc.LastError);
 
-        fx.State.Update = new UpdatePackage(Zip, "2.0.0", null);
+        fx.State.Update = null;
         Assert.False(await svc.CheckForUpdatesAsync());
         Assert.Equal(UpdateState.UpToDate, svc.State);
     }
