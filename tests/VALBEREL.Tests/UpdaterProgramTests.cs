@@ -55,7 +55,7 @@ public class UpdaterProgramTests
         var result = ResultLines();
         Assert.Equal("ok", result[0]);
         Assert.Equal("copied=2;skipped=0", result[3]);
-        for (int i = 0; i < 50 && !File.Exists(started); i++) Thread.Sleep(100);
+        for (int i = 0; i < 50 && !(File.Exists(started) && new FileInfo(started).Length > 0); i++) Thread.Sleep(100);
         Assert.Equal("relaunched", File.ReadAllText(started).Trim());
     }
 
