@@ -33,12 +33,30 @@ namespace VALBEREL
         private UpdateNotificationWindow? _updateWindow;
         private Forms.NotifyIcon? _trayIcon;
         private bool _wasAuthenticated;
+        private Mutex? _singleInstance;
 
         public ClipboardHistoryService ClipboardHistory { get; private set; } = null!;
 
-        protected override void OnStartup(StartupEventArgs e)
+        protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+
+            // Вход через Telegram-бота: одноразовый токен приходит в командной строке
+            string? authToken = null;
+            var tokenIndex = Array.IndexOf(e.Args, "--auth-token");
+            if (tokenIndex >= 0 && tokenIndex + 1 < e.Args.Length)
+                authToken = e.Args[tokenIndex + 1];
+
+            // Программа уже запущена (ссылка бота запускает её ещё раз): войти по токену и выйти,
+            // окно входа первой программы увидит вход в auth.json
+            _singleInstance = new Mutex(true, "VALBEREL_SingleInstance", out var firstInstance);
+            if (!firstInstance)
+            {
+                if (authToken != null)
+                    await AuthService.Instance.TelegramTokenAuthAsync(authToken);
+                Shutdown();
+                return;
+            }
 
             _settingsService = new SettingsService();
             var settings = _settingsService.LoadSettings();
@@ -94,13 +112,10 @@ namespace VALBEREL
             _updateService.UpdateAvailable += (_, _) => Dispatcher.InvokeAsync(ShowUpdateWindow);
             _ = _updateService.CheckForUpdatesAsync();
 
-            // Вход через Telegram-бота: одноразовый токен приходит в командной строке
-            var tokenIndex = Array.IndexOf(e.Args, "--auth-token");
-            if (tokenIndex >= 0 && tokenIndex + 1 < e.Args.Length)
+            if (authToken != null)
             {
-                var token = e.Args[tokenIndex + 1];
                 var login = new LoginWindow { Owner = _mainWindow };
-                login.Loaded += async (_, _) => await login.HandleAuthToken(token);
+                login.Loaded += async (_, _) => await login.HandleAuthToken(authToken);
                 login.ShowDialog();
             }
         }

@@ -94,6 +94,18 @@ internal static class AuthEndpoints
                 return Tokens(s, s.AccountById(id)!);
             }
         });
+
+        // Бота входа через Telegram здесь нет: человек берёт у стенда то, что дал бы бот, — одноразовый токен
+        // и командную строку, которую открыла бы ссылка бота; они пишутся в журнал сервера, как письма.
+        app.MapPost("/auth/telegram/bot", (CredentialsRequest r) =>
+        {
+            lock (s.Sync)
+                if (r.Email == null || s.FindAccount(r.Email) == null)
+                    return StandInServer.Error(400, "not_found", "Аккаунт не найден");
+            var command = "VALBEREL.exe --auth-token " + s.MintTelegramToken(r.Email);
+            app.Logger.LogInformation("Вход через Telegram для {Email}: {Command}", r.Email, command);
+            return Results.Text(command, "text/plain; charset=utf-8");
+        });
     }
 
     private static void SendVerification(ServerState s, Account a, HttpRequest req)

@@ -1,6 +1,8 @@
 // Стенд сервера VALBEREL: диктовка, пост-обработка, перевод и командный режим. Моделей здесь нет: ответ
-// вычисляется из запроса (формат, размер и длительность аудио; механическая часть нейтрального промпта; метка языка).
+// вычисляется из запроса (формат, размер и длительность аудио; механическая часть нейтрального промпта; метка языка),
+// а к диктовке применяются словарь и сниппеты аккаунта, как это делает настоящий сервер.
 using System.Globalization;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
 namespace VALBEREL.Server;
@@ -12,12 +14,15 @@ internal static class DictationEndpoints
 {
     public static void Map(WebApplication app, ServerState s)
     {
-        app.MapPost("/transcribe", (AudioRequest r, HttpRequest req) =>
-            Answer(s, req, r, text => string.IsNullOrWhiteSpace(r.TranslateTo) ? text : $"[{r.TranslateTo}] {text}"));
+        app.MapPost("/transcribe", (AudioRequest r, HttpRequest req) => Answer(s, req, r, (a, text) =>
+        {
+            text = ApplyVocabulary(s, a, text);
+            return string.IsNullOrWhiteSpace(r.TranslateTo) ? text : $"[{r.TranslateTo}] {text}";
+        }));
 
         // Командный режим: продиктованная инструкция применяется к выделенному тексту.
         app.MapPost("/transcribe/command", (AudioRequest r, HttpRequest req) =>
-            Answer(s, req, r, text => $"{r.Context} — {text}"));
+            Answer(s, req, r, (_, text) => $"{r.Context} — {text}"));
 
         app.MapPost("/transcribe/postprocess", (TextRequest r, HttpRequest req) =>
             s.Authorize(req) == null ? StandInServer.Unauthorized() : Results.Json(new { success = true, text = CleanFillers(r.Text ?? "") }));
@@ -26,7 +31,7 @@ internal static class DictationEndpoints
             s.Authorize(req) == null ? StandInServer.Unauthorized() : Results.Json(new { success = true, text = $"[{r.TargetLanguage}] {r.Text}" }));
     }
 
-    private static IResult Answer(ServerState s, HttpRequest req, AudioRequest r, Func<string, string> shape)
+    private static IResult Answer(ServerState s, HttpRequest req, AudioRequest r, Func<Account, string, string> shape)
     {
         var a = s.Authorize(req);
         if (a == null) return StandInServer.Unauthorized();
@@ -35,7 +40,7 @@ internal static class DictationEndpoints
         catch (FormatException) { audio = []; }
         if (audio.Length == 0) return Results.Json(new { success = false, error = "Нет аудио в запросе" }, statusCode: 400);
 
-        var text = shape(Describe(audio, r.OriginalAudioFormat));
+        var text = shape(a, Describe(audio, r.OriginalAudioFormat));
         var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
         lock (s.Sync)
         {
@@ -49,6 +54,22 @@ internal static class DictationEndpoints
                 weekly_words_limit = a.WeeklyWordsLimit, remaining_words = Math.Max(0, a.WeeklyWordsLimit - a.WeeklyWordsUsed),
             });
         }
+    }
+
+    /// <summary>Словарь аккаунта (trigger — как слово звучит, replacement — как пишется), затем его сниппеты
+    /// (trigger → expanded_text): целые слова без учёта регистра, из синхронизированных списков.</summary>
+    private static string ApplyVocabulary(ServerState s, Account a, string text)
+    {
+        lock (s.Sync)
+            foreach (var (kind, field) in new[] { ("dictionary", "replacement"), ("snippets", "expanded_text") })
+                foreach (var e in (a.Synced.GetValueOrDefault(kind) ?? []).OfType<JsonObject>())
+                {
+                    var trigger = (string?)e["trigger"];
+                    var replacement = (string?)e[field] ?? "";
+                    if (!string.IsNullOrWhiteSpace(trigger))
+                        text = Regex.Replace(text, $@"(?<!\w){Regex.Escape(trigger)}(?!\w)", _ => replacement, RegexOptions.IgnoreCase);
+                }
+        return text;
     }
 
     /// <summary>Текст «распознавания»: формат, размер и (если известна) длительность полученного аудио.</summary>

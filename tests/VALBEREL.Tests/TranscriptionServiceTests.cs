@@ -1,4 +1,5 @@
 using NAudio.Wave;
+using VALBEREL.Models;
 using VALBEREL.Server;
 using VALBEREL.Services;
 using Xunit;
@@ -34,6 +35,18 @@ public class TranscriptionServiceTests(ServerFixture server)
 
         var joined = await _service.TranscribeChunksAsync([one, half, two]);
         Assert.Equal($"{Heard(one, "1.0")} {Heard(half, "0.5")} {Heard(two, "2.0")}", joined.Text);
+    }
+
+    [Fact]
+    public async Task DictionaryAndSnippetsSyncedToTheAccountShowInTheNextDictation()
+    {
+        await server.SignInNewAccountAsync();
+        var wav = Wav(1);
+        DictionaryService.Instance.ReplaceAll([new DictionaryEntry { Word = "bytes", Pronunciation = "БАЙТ" }]);
+        SnippetService.Instance.ReplaceAll([new Snippet { Trigger = "распознано", ExpandedText = "Heard" }]);
+        await SyncService.Instance.PushDictionaryAsync();
+        await SyncService.Instance.PushSnippetsAsync();
+        Assert.Equal($"Heard: wav, {wav.Length} bytes, 1.0 с", (await _service.TranscribeAsync(wav)).Text);
     }
 
     [Fact]

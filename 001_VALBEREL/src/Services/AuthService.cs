@@ -96,6 +96,17 @@ public class AuthService
         }
     }
 
+    /// <summary>Перечитывает auth.json: вход, выполненный другим запуском программы (--auth-token).
+    /// Возвращает true и сообщает AuthStateChanged, если access token сменился.</summary>
+    public bool Reload()
+    {
+        var state = SettingsService.ReadJson<AuthState>(AuthPath) ?? new AuthState();
+        if (state.Token?.AccessToken == AuthState.Token?.AccessToken) return false;
+        AuthState = state;
+        AuthStateChanged?.Invoke();
+        return true;
+    }
+
     public void Logout()
     {
         AuthState = new AuthState();

@@ -23,6 +23,7 @@ namespace VALBEREL.Views
         public DictionaryEntryDialog(DictionaryEntry entry) : this()
         {
             DialogTitle.Text = "Изменить слово";
+            PronunciationLabel.Text = "Как слышится"; // правка сохраняет текст одним произношением
             WordInput.Text = entry.Word;
             PronunciationInput.Text = entry.Pronunciation;
             CategoryCombo.Text = entry.Category; // и категория, которой нет в списке (пришла с сервера)

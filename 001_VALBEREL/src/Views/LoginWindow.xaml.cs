@@ -250,9 +250,20 @@ namespace VALBEREL.Views
                 WaitingState.Visibility = Visibility.Collapsed;
         }
 
+        // Ссылка бота запускает программу ещё раз с --auth-token: тот запуск входит, записывает auth.json и
+        // завершается (App), а это окно раз в секунду перечитывает вход.
         private async Task PollForAuth(CancellationToken ct)
         {
-            await Task.CompletedTask;
+            while (!ct.IsCancellationRequested)
+            {
+                await Task.Delay(1000);
+                if (ct.IsCancellationRequested) return;
+                if (AuthService.Instance.Reload() && AuthService.Instance.IsAuthenticated)
+                {
+                    CompleteLogin();
+                    return;
+                }
+            }
         }
 
         public async Task<bool> HandleAuthToken(string token)
@@ -260,12 +271,7 @@ namespace VALBEREL.Views
             var (success, error) = await AuthService.Instance.TelegramTokenAuthAsync(token);
             if (success)
             {
-                Dispatcher.Invoke(() =>
-                {
-                    StopPolling();
-                    LoginSuccess = true;
-                    try { DialogResult = true; } catch { Close(); }
-                });
+                Dispatcher.Invoke(CompleteLogin);
                 return true;
             }
 
@@ -275,6 +281,13 @@ namespace VALBEREL.Views
                 ShowError(error ?? "Ошибка авторизации через Telegram");
             });
             return false;
+        }
+
+        private void CompleteLogin()
+        {
+            StopPolling();
+            LoginSuccess = true;
+            try { DialogResult = true; } catch { Close(); }
         }
 
         #endregion
