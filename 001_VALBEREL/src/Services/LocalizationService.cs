@@ -40,5 +40,6 @@ public class LocalizationService
         if (settings.InterfaceLanguage == code) return;
         settings.InterfaceLanguage = code;
         _settingsService.SaveSettings(settings);
+        _ = Task.Run(async () => await SyncService.Instance.PushSettingsAsync());
     }
 }

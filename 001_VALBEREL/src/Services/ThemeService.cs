@@ -25,6 +25,7 @@ public class ThemeService
         var settings = _settingsService.LoadSettings();
         settings.Theme = CurrentTheme.ToString();
         _settingsService.SaveSettings(settings);
+        _ = Task.Run(async () => await SyncService.Instance.PushSettingsAsync());
     }
 
     /// <summary>Подключает словарь темы (при запуске и после синхронизации — сохранённую тему).</summary>

@@ -151,6 +151,7 @@ namespace VALBEREL.Views
 
                 DarkModeText.Visibility = Visibility.Visible;
                 VersionText.Visibility = Visibility.Visible;
+                ReferralButton.Visibility = Visibility.Visible;
                 AccountMiniCard.Visibility = Visibility.Visible;
 
                 FooterPanel.Margin = new Thickness(16, 0, 16, 20);
@@ -606,6 +607,11 @@ namespace VALBEREL.Views
             }
             UpdateEditToneStyleButtonVisibility();
 
+            if (ReplaceProfanityCheck != null)
+            {
+                ReplaceProfanityCheck.IsChecked = settings.ReplaceProfanity;
+            }
+
             foreach (ComboBoxItem item in ProviderComboBox.Items)
             {
                 if (item.Tag?.ToString() == settings.Provider.ToString())
@@ -666,6 +672,10 @@ namespace VALBEREL.Views
                     break;
                 }
             }
+
+            PerAppStylesEnabledCheck.IsChecked = settings.PerAppStylesEnabled;
+            PerAppStylesPanel.Visibility = settings.PerAppStylesEnabled ? Visibility.Visible : Visibility.Collapsed;
+            BuildPerAppStylesUI(settings);
             }
             finally
             {
@@ -1000,6 +1010,7 @@ namespace VALBEREL.Views
 
         private void RecognitionLanguageCombo_Changed(object sender, SelectionChangedEventArgs e)
         {
+            if (_isLoadingSettings) return;
             if (RecognitionLanguageCombo.SelectedItem is ComboBoxItem item && item.Tag is string recLang)
             {
                 var settings = _settingsService.LoadSettings();

@@ -49,7 +49,7 @@ namespace VALBEREL.Views
             {
                 Text = text,
                 VerticalAlignment = VerticalAlignment.Center,
-                Foreground = isSelected ? (Brush)FindResource("AccentPrimaryBrush") : (Brush)FindResource("TextPrimaryBrush")
+                Foreground = isSelected ? (Brush)FindResource("AccentPrimaryBrush") : new SolidColorBrush(Color.FromRgb(0xE6, 0xE6, 0xE6))
             };
             Grid.SetColumn(textBlock, 1);
             grid.Children.Add(textBlock);
