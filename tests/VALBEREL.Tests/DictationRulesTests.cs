@@ -11,10 +11,10 @@ public class DictationRulesTests(ServerFixture server)
     [Fact]
     public void ChunkTextsJoinInOrderAndOverlapRepeatsStayOnce()
     {
-        Assert.Equal("раз два три", DictationRules.JoinChunks([(3, "три"), (1, "раз "), (2, "два"), (4, "")], overlap: false));
+        Assert.Equal("раз\nдва три", DictationRules.JoinChunks([(3, "три"), (1, "раз\nдва "), (4, "")], overlap: false));
 
-        Assert.Equal("раз два три четыре пять шесть",
-            DictationRules.JoinChunks([(2, "три четыре пять шесть"), (1, "раз два три четыре")], overlap: true));
+        Assert.Equal("раз\nдва три четыре\nпять шесть",
+            DictationRules.JoinChunks([(2, "три четыре\nпять шесть"), (1, "раз\nдва три четыре")], overlap: true));
         // Обрезанное на краю окна слово, другой регистр и знаки; повтор дальше в окне остаётся
         Assert.Equal("мы пошли в магазин и купили хлеб, в магазин",
             DictationRules.JoinChunks([(1, "мы пошли в Магазин."), (5, "шли в магазин и купили хлеб, в магазин")], overlap: true));

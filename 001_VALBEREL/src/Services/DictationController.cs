@@ -81,12 +81,22 @@ public sealed class DictationController : IDisposable
     {
         _dispatcher = Dispatcher.CurrentDispatcher;
         var settings = _settingsService.LoadSettings();
+        LastTranscript = _settingsService.LoadHistory().FirstOrDefault()?.Text; // после перезапуска — из истории
         _overlay = new OverlayWindow
         {
-            ShouldHideWhenIdle = () => _settingsService.LoadSettings() is var s && (!s.ShowOverlay || s.HideOverlayWhenIdle),
+            ShouldHideWhenIdle = () =>
+            {
+                var s = _settingsService.LoadSettings();
+                return !s.ShowOverlay || s.HideOverlayWhenIdle;
+            },
             LoadDockEdge = () => _settingsService.LoadSettings().OverlayDockEdge,
             SaveDockEdge = edge => ChangeSettings(s => s.OverlayDockEdge = edge),
-            LoadCustomAnchor = () => _settingsService.LoadSettings() is { OverlayAnchorX: double x, OverlayAnchorY: double y } ? (x, y) : null,
+            LoadCustomAnchor = () =>
+            {
+                var s = _settingsService.LoadSettings();
+                if (s.OverlayAnchorX != null && s.OverlayAnchorY != null) return (s.OverlayAnchorX.Value, s.OverlayAnchorY.Value);
+                else return null;
+            },
             SaveCustomAnchor = anchor => ChangeSettings(s => (s.OverlayAnchorX, s.OverlayAnchorY) = (anchor?.X, anchor?.Y))
         };
         _overlay.Show(OverlayState.Idle);
@@ -200,12 +210,14 @@ public sealed class DictationController : IDisposable
         if (!_held.Add(key)) return _swallowed.Contains(key);
 
         var mods = CurrentModifiers() & ~ModifierOf(key);
-        Action? action =
-            Matches(h.PushToTalkKey, h.PushToTalkModifiers, key, mods) is bool command ? () => Begin(command ? Mode.Command : Mode.Dictate, key)
-            : Matches(h.RepeatInsertKey, h.RepeatInsertModifiers, key, mods) == false ? () => Begin(Mode.Translate, key)
-            : Matches(h.ToggleRecordKey, h.ToggleRecordModifiers, key, mods) is bool toggleCommand ? () => Toggle(toggleCommand)
-            : Matches(h.PasteLastKey, h.PasteLastModifiers, key, mods) == false ? PasteLast
-            : null;
+        var hold = Matches(h.PushToTalkKey, h.PushToTalkModifiers, key, mods);
+        var toggle = Matches(h.ToggleRecordKey, h.ToggleRecordModifiers, key, mods);
+        Action? action;
+        if (hold != null) action = () => Begin(hold.Value ? Mode.Command : Mode.Dictate, key);
+        else if (Matches(h.RepeatInsertKey, h.RepeatInsertModifiers, key, mods) == false) action = () => Begin(Mode.Translate, key);
+        else if (toggle != null) action = () => Toggle(toggle.Value);
+        else if (Matches(h.PasteLastKey, h.PasteLastModifiers, key, mods) == false) action = PasteLast;
+        else action = null;
         if (action == null) return false;
         _dispatcher.BeginInvoke(action);
         if (ModifierOf(key) != ModifierKeys.None) return false; // одиночный модификатор (RightCtrl) нужен и программам
@@ -263,11 +275,26 @@ public sealed class DictationController : IDisposable
             Overlap = chunks && settings.ChunkAssemblyMode == ChunkAssemblyMode.Overlap
         };
         Action start;
-        (start, session.Stop) =
-            session.Overlap ? (_recorder.StartOverlapStreamingRecording, () => _recorder.StopOverlapStreamingRecording())
-            : chunks && settings.EnableRealtimeStreaming ? (_recorder.StartTimerBasedStreamingRecording, _recorder.StopTimerBasedStreamingRecording)
-            : chunks && settings.UseStreamingChunks ? (_recorder.StartStreamingRecording, _recorder.StopStreamingRecording)
-            : ((Action, Func<byte[]?>))(_recorder.StartRecording, () => _recorder.StopRecording());
+        if (session.Overlap)
+        {
+            start = _recorder.StartOverlapStreamingRecording;
+            session.Stop = () => _recorder.StopOverlapStreamingRecording();
+        }
+        else if (chunks && settings.EnableRealtimeStreaming)
+        {
+            start = _recorder.StartTimerBasedStreamingRecording;
+            session.Stop = _recorder.StopTimerBasedStreamingRecording;
+        }
+        else if (chunks && settings.UseStreamingChunks)
+        {
+            start = _recorder.StartStreamingRecording;
+            session.Stop = _recorder.StopStreamingRecording;
+        }
+        else
+        {
+            start = _recorder.StartRecording;
+            session.Stop = () => _recorder.StopRecording();
+        }
 
         if (settings.PlaySoundOnStart) _sound.PlayStartSound();
         ShowOverlay(settings, mode == Mode.Command ? OverlayState.CommandRecording : OverlayState.Recording);
@@ -311,7 +338,7 @@ public sealed class DictationController : IDisposable
         try
         {
             result = session.Chunks.Count > 0
-                ? await JoinChunksAsync(session)
+                ? await JoinChunksAsync(session, settings)
                 : await _transcription.TranscribeAsync(audio, format, null, session.TranslateTo, session.Tone);
         }
         finally
@@ -346,21 +373,33 @@ public sealed class DictationController : IDisposable
     {
         var session = _session;
         if (session == null || _recorder.LastRecordingWasSilent) return;
-        var task = Task.Run(() => _transcription.TranscribeAsync(wav, "wav", null, session.TranslateTo, session.Tone));
+        var task = Task.Run(() => _transcription.TranscribeAsync(wav, "wav", null, null, ToneStyle.None)); // сырой текст: стиль и перевод — после склейки
         lock (session.Chunks) session.Chunks[seq] = task;
     }
 
-    // Тексты фрагментов по порядку; все фрагменты неудачны — ошибка первого
-    private static async Task<TranscriptionResult> JoinChunksAsync(Session session)
+    // Тексты фрагментов по порядку; все фрагменты неудачны — ошибка первого. Склеенный текст один раз переводится
+    // (режим перевода) или оформляется стилем диктовки.
+    private async Task<TranscriptionResult> JoinChunksAsync(Session session, Settings settings)
     {
         List<KeyValuePair<int, Task<TranscriptionResult>>> chunks;
         lock (session.Chunks) chunks = session.Chunks.ToList();
         var results = await Task.WhenAll(chunks.Select(c => c.Value));
         var texts = chunks.Zip(results).Where(c => c.Second.Success).Select(c => (c.First.Key, c.Second.Text)).ToList();
         Log($"Chunks: {texts.Count}/{chunks.Count} recognized{(session.Overlap ? " (overlap)" : "")}");
-        return texts.Count == 0
-            ? results[0]
-            : new TranscriptionResult { Success = true, Text = DictationRules.JoinChunks(texts, session.Overlap) };
+        if (texts.Count == 0) return results[0];
+        var text = DictationRules.JoinChunks(texts, session.Overlap);
+        if (session.Mode == Mode.Translate)
+        {
+            var translated = await _transcription.TranslateArbitraryTextAsync(text, settings.TranslateLanguage);
+            if (translated == null) return new TranscriptionResult { Success = false, Error = "Не удалось перевести текст" };
+            text = translated;
+        }
+        else if (session.Tone != ToneStyle.None)
+        {
+            ShowOverlay(settings, OverlayState.PostProcessing);
+            text = await _transcription.PostProcessTextAsync(text, session.Tone.ToString().ToLower(), settings.InterfaceLanguage ?? "ru");
+        }
+        return new TranscriptionResult { Success = true, Text = text };
     }
 
     // Командный режим: выделенный текст окна + продиктованная инструкция → результат в окне команды

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using VALBEREL.Models;
 
@@ -18,37 +19,35 @@ public static class DictationRules
     private const int EdgeWords = 1;
 
     /// <summary>
-    /// Текст фрагментов по порядку номеров, пустые пропускаются. overlap — окна с перекрытием:
+    /// Текст фрагментов по порядку номеров, пустые пропускаются; каждый обрезается по краям, и они склеиваются
+    /// через пробел (переводы строк внутри фрагмента остаются). overlap — окна с перекрытием:
     /// слова, повторённые на стыке двух окон, остаются один раз.
     /// </summary>
     public static string JoinChunks(IEnumerable<(int Seq, string? Text)> chunks, bool overlap)
     {
-        var words = new List<string>();
-        foreach (var (_, text) in chunks.OrderBy(c => c.Seq))
-        {
-            var next = (text ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-            if (overlap) AppendOverlapping(words, next);
-            else words.AddRange(next);
-        }
-        return string.Join(" ", words);
+        var texts = chunks.OrderBy(c => c.Seq).Select(c => (c.Text ?? "").Trim()).Where(t => t.Length > 0).ToList();
+        if (!overlap) return string.Join(" ", texts);
+        var joined = texts.FirstOrDefault() ?? "";
+        foreach (var next in texts.Skip(1)) joined = AppendOverlapping(joined, next);
+        return joined;
     }
 
     // Самый длинный повтор конца текста в начале следующего окна (с точностью до обрезанного слова на краю)
-    // заменяется следующим окном.
-    private static void AppendOverlapping(List<string> words, string[] next)
+    // заменяется следующим окном. Слова — только для сравнения: остальной текст остаётся как был.
+    private static string AppendOverlapping(string joined, string next)
     {
-        for (int len = Math.Min(words.Count, next.Length); len > 0; len--)
+        var words = Regex.Matches(joined, @"\S+");
+        var nextWords = Regex.Matches(next, @"\S+");
+        for (int len = Math.Min(words.Count, nextWords.Count); len > 0; len--)
             for (int skipEnd = 0; skipEnd <= EdgeWords; skipEnd++)
                 for (int skipStart = 0; skipStart <= EdgeWords; skipStart++)
                 {
                     int from = words.Count - skipEnd - len;
-                    if (from < 0 || skipStart + len > next.Length) continue;
-                    if (!Enumerable.Range(0, len).All(k => Word(words[from + k]) == Word(next[skipStart + k]))) continue;
-                    words.RemoveRange(from, words.Count - from);
-                    words.AddRange(next.Skip(skipStart));
-                    return;
+                    if (from < 0 || skipStart + len > nextWords.Count) continue;
+                    if (!Enumerable.Range(0, len).All(k => Word(words[from + k].Value) == Word(nextWords[skipStart + k].Value))) continue;
+                    return joined.Substring(0, words[from].Index) + next.Substring(nextWords[skipStart].Index);
                 }
-        words.AddRange(next);
+        return joined + " " + next;
     }
 
     private static string Word(string token) => new string(token.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
