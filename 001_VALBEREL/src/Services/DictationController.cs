@@ -394,10 +394,12 @@ public sealed class DictationController : IDisposable
             if (translated == null) return new TranscriptionResult { Success = false, Error = "Не удалось перевести текст" };
             text = translated;
         }
-        else if (session.Tone != ToneStyle.None)
+        else if (session.Tone != ToneStyle.None && settings.Provider != TranscriptionProvider.GroqOnly)
         {
+            var tone = session.Tone.ToString().ToLower();
+            settings.BuiltinToneOverrides.TryGetValue(tone, out var toneOverride); // стиль, изменённый пользователем
             ShowOverlay(settings, OverlayState.PostProcessing);
-            text = await _transcription.PostProcessTextAsync(text, session.Tone.ToString().ToLower(), settings.InterfaceLanguage ?? "ru");
+            text = await _transcription.PostProcessTextAsync(text, tone, settings.InterfaceLanguage ?? "ru", toneOverride);
         }
         return new TranscriptionResult { Success = true, Text = text };
     }
