@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using NAudio.Wave;
 using VALBEREL.Models;
 using VALBEREL.Server;
@@ -88,5 +91,61 @@ public class TranscriptionServiceTests(ServerFixture server)
 
         server.State.ExpireAccessTokens(); // сервер отказывает — пост-обработка отдаёт сырой текст
         Assert.Equal("Ну э это хорошо", await _service.PostProcessTextAsync("Ну э это хорошо", "neutral"));
+    }
+
+    [Fact]
+    public async Task LongTranscriptionOutlastsTheShortProxyProbe()
+    {
+        await server.SignInNewAccountAsync();
+        var result = await ThroughUpstreamAsync(async (_, response) =>
+        {
+            await Task.Delay(TimeSpan.FromSeconds(16)); // дольше пробы прокси (15 с), короче таймаута клиента (60 с)
+            await ReplyAsync(response, 200, "application/json", """{"success":true,"text":"Долгая запись"}""");
+        }, () => _service.TranscribeAsync(Wav(1)));
+        Assert.Equal((true, "Долгая запись"), (result.Success, result.Text));
+    }
+
+    [Fact]
+    public async Task CommandModeRetriesAGatewayErrorWithHtmlBody()
+    {
+        await server.SignInNewAccountAsync();
+        var result = await ThroughUpstreamAsync((n, response) => n == 1
+                ? ReplyAsync(response, 502, "text/html", "<html><body>502 Bad Gateway</body></html>")
+                : ReplyAsync(response, 200, "application/json", """{"success":true,"text":"Готово"}"""),
+            () => _service.ProcessCommandAsync(Wav(0.5), "wav", "Текст"));
+        Assert.Equal((true, "Готово"), (result.Success, result.Text));
+    }
+
+    /// <summary>Вместо стенда — сервер, который на запрос номер n (с 1) отвечает answer.</summary>
+    private async Task<T> ThroughUpstreamAsync<T>(Func<int, HttpListenerResponse, Task> answer, Func<Task<T>> call)
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}";
+        free.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(url + "/");
+        listener.Start();
+        var requests = 0;
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                var n = Interlocked.Increment(ref requests);
+                _ = Task.Run(() => answer(n, context.Response));
+            }
+        });
+        Environment.SetEnvironmentVariable("VALBEREL_API_BASE_URL", url);
+        try { return await call(); }
+        finally { Environment.SetEnvironmentVariable("VALBEREL_API_BASE_URL", server.Server.BaseUrl); }
+    }
+
+    private static async Task ReplyAsync(HttpListenerResponse response, int status, string contentType, string body)
+    {
+        response.StatusCode = status;
+        response.ContentType = contentType;
+        await response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
+        response.Close();
     }
 }

@@ -69,7 +69,8 @@ public class TranscriptionService
     }
 
     /// <summary>
-    /// Отправляет запрос. Первый запрос идёт с DefaultProxy, короткий таймаут.
+    /// Отправляет запрос. Первый запрос идёт с DefaultProxy, короткий таймаут — пока тело запроса не ушло
+    /// (соединение и туннель прокси установлены), дальше ответа ждём с таймаутом клиента (60 с).
     /// Если упал (connection refused на мёртвом локальном прокси) —
     /// выставляем _bypassDeadProxy и переключаемся на _directHttpClient (UseProxy=false).
     /// </summary>
@@ -88,7 +89,12 @@ public class TranscriptionService
         probeCts.CancelAfter(TimeSpan.FromSeconds(primaryTimeoutSeconds));
         try
         {
-            return await _httpClient.SendAsync(buildRequest(), probeCts.Token);
+            var request = buildRequest();
+            if (request.Content != null)
+            {
+                request.Content = new ProbeReleasingContent(request.Content, probeCts);
+            }
+            return await _httpClient.SendAsync(request, probeCts.Token);
         }
         catch (Exception ex)
         {
@@ -102,6 +108,35 @@ public class TranscriptionService
             _bypassDeadProxy = true;
             Log($"Proxy connection failed, sticky-bypass enabled for session: {ex.GetType().Name}");
             return await _directHttpClient.SendAsync(buildRequest(), ct);
+        }
+    }
+
+    /// <summary>Тело запроса, которое при отправке снимает короткий таймаут пробы прокси.</summary>
+    private sealed class ProbeReleasingContent : HttpContent
+    {
+        private readonly HttpContent _inner;
+        private readonly CancellationTokenSource _probeCts;
+
+        public ProbeReleasingContent(HttpContent inner, CancellationTokenSource probeCts)
+        {
+            _inner = inner;
+            _probeCts = probeCts;
+            foreach (var header in inner.Headers)
+            {
+                Headers.TryAddWithoutValidation(header.Key, header.Value);
+            }
+        }
+
+        protected override Task SerializeToStreamAsync(System.IO.Stream stream, TransportContext? context)
+        {
+            _probeCts.CancelAfter(Timeout.InfiniteTimeSpan);
+            return _inner.CopyToAsync(stream);
+        }
+
+        protected override bool TryComputeLength(out long length)
+        {
+            length = _inner.Headers.ContentLength ?? -1;
+            return length >= 0;
         }
     }
 
@@ -926,12 +961,14 @@ public class TranscriptionService
                     if (!string.IsNullOrEmpty(newToken))
                     {
                         Log("Token refreshed, retrying command mode...");
-                        var retryRequest = new HttpRequestMessage(HttpMethod.Post, endpoint)
-                        {
-                            Content = new StringContent(json, Encoding.UTF8, "application/json")
-                        };
-                        retryRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", newToken);
-                        var retryResponse = await _httpClient.SendAsync(retryRequest);
+                        var retryResponse = await SendWithProxyFallbackAsync(
+                            () => new HttpRequestMessage(HttpMethod.Post, endpoint)
+                            {
+                                Content = new StringContent(json, Encoding.UTF8, "application/json"),
+                                Headers = { Authorization = new AuthenticationHeaderValue("Bearer", newToken) }
+                            },
+                            primaryTimeoutSeconds: 15
+                        );
 
                         if (retryResponse.IsSuccessStatusCode)
                         {
@@ -960,6 +997,13 @@ public class TranscriptionService
             if (response.StatusCode == HttpStatusCode.TooManyRequests)
             {
                 return new TranscriptionResult { Success = false, Error = "Лимит слов исчерпан" };
+            }
+
+            // 5xx и 408 — retryable; тело может быть HTML от шлюза, JSON не разбираем.
+            if ((int)response.StatusCode >= 500 || response.StatusCode == HttpStatusCode.RequestTimeout)
+            {
+                Log($"Command Mode HTTP {(int)response.StatusCode} (attempt {attempt}/{maxRetries}): gateway/server error");
+                return new TranscriptionResult { Success = false, Error = $"Сервер временно недоступен (HTTP {(int)response.StatusCode}). Попробуйте ещё раз.", _isRetryable = true };
             }
 
             var result = JsonConvert.DeserializeObject<SecureApiResponse>(responseContent);
