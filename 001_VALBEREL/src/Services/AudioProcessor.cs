@@ -319,6 +319,7 @@ public static class AudioProcessor
             var fmt = reader.WaveFormat;
             if (fmt.BitsPerSample != 16 || fmt.Channels != 1)
             {
+                LastNormalizationGainDb = 0f;
                 return wavData; // только PCM16 моно
             }
 
@@ -436,6 +437,7 @@ public static class AudioProcessor
         }
         catch (Exception)
         {
+            LastNormalizationGainDb = 0f; // вернулся оригинал — буст не применён
             return wavData;
         }
     }

@@ -360,7 +360,10 @@ namespace VALBEREL.Services
             if (!_isRecording)
                 return null;
 
-            _isRecording = false;
+            lock (_writerLock)
+            {
+                _isRecording = false; // a capture callback inside its write finishes before the writer is disposed
+            }
             _waveIn?.StopRecording();
             
             // Restore volumes of other apps immediately after recording stops
@@ -450,7 +453,10 @@ namespace VALBEREL.Services
             if (!_isRecording)
                 return new List<byte[]>();
 
-            _isRecording = false;
+            lock (_writerLock)
+            {
+                _isRecording = false;
+            }
             _waveIn?.StopRecording();
             
             // Restore volumes of other apps immediately after recording stops
@@ -540,6 +546,7 @@ namespace VALBEREL.Services
         }
         
         private bool _streamingEnabled = false;
+        private readonly object _streamingLock = new();
         private MemoryStream? _currentChunkStream;
         private WaveFileWriter? _currentChunkWriter;
         private int _silenceFrameCount = 0;  // Consecutive silent frames
@@ -570,18 +577,22 @@ namespace VALBEREL.Services
         /// </summary>
         public byte[]? StopStreamingRecording()
         {
-            if (_chunkOpen && _currentChunkWriter != null)
+            // Capture callbacks run VAD under the same lock: no chunk writes while the final chunk is emitted
+            lock (_streamingLock)
             {
-                FinalizeCurrentChunk(force: true);
+                if (_chunkOpen && _currentChunkWriter != null)
+                {
+                    FinalizeCurrentChunk(force: true);
+                }
+                else if (_emittedChunkCount == 0 && _paddingBuffer.Count > 0)
+                {
+                    EmitPaddingBufferAsChunk();
+                }
+                _streamingEnabled = false;
+                _chunkOpen = false;
+                _inSpeechRun = false;
+                _paddingBuffer.Clear();
             }
-            else if (_emittedChunkCount == 0 && _paddingBuffer.Count > 0)
-            {
-                EmitPaddingBufferAsChunk();
-            }
-            _streamingEnabled = false;
-            _chunkOpen = false;
-            _inSpeechRun = false;
-            _paddingBuffer.Clear();
             LogToFile($"Streaming stopped: emitted {_emittedChunkCount} chunks (started {_chunkSequenceNumber})");
             return StopRecording(suppressTooSmallError: false);
         }
@@ -733,7 +744,7 @@ namespace VALBEREL.Services
                 byte[] normalized = chunkData;
                 if (NormalizeAudio)
                 {
-                    byte[]? norm = AudioProcessor.NormalizeWavAudio(chunkData, -1f, 20f);
+                    byte[]? norm = NormalizeWavAudio(chunkData);
                     if (norm != null)
                         normalized = norm;
                 }
@@ -780,7 +791,7 @@ namespace VALBEREL.Services
                     byte[]? normalized = wavData;
                     if (NormalizeAudio)
                     {
-                        var norm = AudioProcessor.NormalizeWavAudio(wavData, -1f, 20f);
+                        var norm = NormalizeWavAudio(wavData);
                         if (norm != null) normalized = norm;
                     }
                     LogToFile($"Chunk #{_chunkSequenceNumber} FROM PADDING: {durationMs:F0}ms (very short utterance)");
@@ -830,6 +841,12 @@ namespace VALBEREL.Services
             
             // Start recording
             StartRecording();
+            if (!_isRecording)
+            {
+                // Microphone failed to open: the timer would keep firing with nothing to emit
+                _chunkTimer.Dispose();
+                _chunkTimer = null;
+            }
             LogToFile($"Timer-based streaming STARTED (interval: {TimerChunkIntervalMs}ms)");
         }
         
@@ -896,7 +913,7 @@ namespace VALBEREL.Services
                 byte[] normalizedData = chunkData;
                 if (NormalizeAudio)
                 {
-                    byte[]? normalized = AudioProcessor.NormalizeWavAudio(chunkData, -1f, 20f);
+                    byte[]? normalized = NormalizeWavAudio(chunkData);
                     if (normalized != null)
                         normalizedData = normalized;
                 }
@@ -1266,6 +1283,7 @@ namespace VALBEREL.Services
         /// </summary>
         private bool _recordingHadError = false;
         private string? _recordingErrorMessage = null;
+        private readonly object _writerLock = new();
         
         private void OnDataAvailable(object? sender, WaveInEventArgs e)
         {
@@ -1276,7 +1294,12 @@ namespace VALBEREL.Services
                 _dataCallbackCount++;
                 _lastDataTime = DateTime.Now;
                 
-                _waveWriter.Write(e.Buffer, 0, e.BytesRecorded);
+                lock (_writerLock)
+                {
+                    // StopRecording may have flipped the flag and disposed the writer since the check above
+                    if (!_isRecording) return;
+                    _waveWriter.Write(e.Buffer, 0, e.BytesRecorded);
+                }
 
                 float maxLevel = 0;
 
@@ -1296,9 +1319,12 @@ namespace VALBEREL.Services
                 AudioLevelChanged?.Invoke(maxLevel);
                 
                 // If streaming mode is enabled, process for chunk emission
-                if (_streamingEnabled)
+                lock (_streamingLock)
                 {
-                    ProcessStreamingVAD(e.Buffer, e.BytesRecorded);
+                    if (_streamingEnabled)
+                    {
+                        ProcessStreamingVAD(e.Buffer, e.BytesRecorded);
+                    }
                 }
                 
                 // Timer-based streaming - accumulate all audio for periodic emission
@@ -1641,6 +1667,7 @@ namespace VALBEREL.Services
                 StopRecording();
             }
             
+            _chunkTimer?.Dispose();
             _waveIn?.Dispose();
             _waveWriter?.Dispose();
             _memoryStream?.Dispose();

@@ -350,7 +350,7 @@ namespace VALBEREL.Services
                         downloaded = true;
                         break;
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (_downloadCts.IsCancellationRequested)
                     {
                         throw;
                     }
@@ -383,7 +383,7 @@ namespace VALBEREL.Services
                 UpdateReadyToInstall?.Invoke(this, EventArgs.Empty);
                 return true;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (_downloadCts!.IsCancellationRequested)
             {
                 State = UpdateState.Available;
                 return false;

@@ -46,7 +46,8 @@ public partial class ClipboardPopupWindow : Window
 
         if (result == IntPtr.Zero)
         {
-            return (TaskbarPosition.Bottom, default);
+            // Таскбар не найден — считаем, что он внизу: его верх там, где кончается рабочая область
+            return (TaskbarPosition.Bottom, new RECT { Top = System.Windows.Forms.SystemInformation.WorkingArea.Bottom });
         }
 
         var position = data.uEdge switch
@@ -126,6 +127,8 @@ public partial class ClipboardPopupWindow : Window
         var screenWidth = SystemParameters.PrimaryScreenWidth;
         var screenHeight = SystemParameters.PrimaryScreenHeight;
         var (taskbarPosition, taskbarRect) = GetTaskbarInfo();
+        // Курсор и таскбар — в физических пикселях, окно ставится в DIP
+        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
         var windowWidth = Width;
         var windowHeight = Math.Min(450, 60 + allItems.Count * 60);
         double targetX, targetY;
@@ -133,28 +136,28 @@ public partial class ClipboardPopupWindow : Window
         switch (taskbarPosition)
         {
             case TaskbarPosition.Bottom:
-                targetX = Math.Min(x - windowWidth / 2, screenWidth - windowWidth - 10);
+                targetX = Math.Min(x / dpi.DpiScaleX - windowWidth / 2, screenWidth - windowWidth - 10);
                 targetX = Math.Max(10, targetX);
-                targetY = taskbarRect.Top - windowHeight - 5;
+                targetY = taskbarRect.Top / dpi.DpiScaleY - windowHeight - 5;
                 break;
             case TaskbarPosition.Top:
-                targetX = Math.Min(x - windowWidth / 2, screenWidth - windowWidth - 10);
+                targetX = Math.Min(x / dpi.DpiScaleX - windowWidth / 2, screenWidth - windowWidth - 10);
                 targetX = Math.Max(10, targetX);
-                targetY = taskbarRect.Bottom + 5;
+                targetY = taskbarRect.Bottom / dpi.DpiScaleY + 5;
                 break;
             case TaskbarPosition.Right:
-                targetX = taskbarRect.Left - windowWidth - 5;
-                targetY = Math.Min(y - windowHeight / 2, screenHeight - windowHeight - 10);
+                targetX = taskbarRect.Left / dpi.DpiScaleX - windowWidth - 5;
+                targetY = Math.Min(y / dpi.DpiScaleY - windowHeight / 2, screenHeight - windowHeight - 10);
                 targetY = Math.Max(10, targetY);
                 break;
             case TaskbarPosition.Left:
-                targetX = taskbarRect.Right + 5;
-                targetY = Math.Min(y - windowHeight / 2, screenHeight - windowHeight - 10);
+                targetX = taskbarRect.Right / dpi.DpiScaleX + 5;
+                targetY = Math.Min(y / dpi.DpiScaleY - windowHeight / 2, screenHeight - windowHeight - 10);
                 targetY = Math.Max(10, targetY);
                 break;
             default:
-                targetX = Math.Min(x, screenWidth - windowWidth - 10);
-                targetY = Math.Max(0, y - windowHeight - 10);
+                targetX = Math.Min(x / dpi.DpiScaleX, screenWidth - windowWidth - 10);
+                targetY = Math.Max(0, y / dpi.DpiScaleY - windowHeight - 10);
                 break;
         }
 

@@ -29,6 +29,7 @@ public partial class CommandResultWindow : Window
         KeyDown += OnKeyDown;
         Deactivated += OnDeactivated;
         Loaded += OnLoaded;
+        ((Storyboard)FindResource("FadeOut")).Completed += (s, e) => Hide();
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
@@ -69,7 +70,6 @@ public partial class CommandResultWindow : Window
     private void HideWithAnimation()
     {
         var fadeOut = (Storyboard)FindResource("FadeOut");
-        fadeOut.Completed += (s, e) => Hide();
         fadeOut.Begin(this);
     }
 
@@ -77,10 +77,10 @@ public partial class CommandResultWindow : Window
     {
         try
         {
-            Clipboard.SetText(_resultText);
+            var copied = VALBEREL.Services.ClipboardCopyService.TryCopyText(_resultText);
             
-            // Временно меняем текст кнопки для индикации успеха
-            CopyButton.Content = "Copied!";
+            // Временно меняем текст кнопки: успех или буфер занят другой программой
+            CopyButton.Content = copied ? "Copied!" : "Not copied";
             var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
             timer.Tick += (s, args) =>
             {

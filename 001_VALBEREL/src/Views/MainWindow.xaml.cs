@@ -1084,7 +1084,7 @@ namespace VALBEREL.Views
             if (_isLoadingSettings) return;
             if (DuckingEnabledCheckBox == null) return;
             var settings = _settingsService.LoadSettings();
-            var mode = (DuckingEnabledCheckBox.IsChecked ?? false) ? DuckingMode.Full : DuckingMode.None;
+            var mode = (DuckingEnabledCheckBox.IsChecked ?? false) ? DuckingMode.Partial : DuckingMode.None; // Partial — приглушение на уровень со слайдера
             settings.AudioDuckingMode = mode;
             settings.DuckingLevel = (int)(DuckingLevelSlider?.Value ?? 75);
             _settingsService.SaveSettings(settings);
@@ -1550,6 +1550,7 @@ namespace VALBEREL.Views
         private void HistorySearch_TextChanged(object sender, TextChangedEventArgs e)
         {
             var searchText = HistorySearchBox.Text.ToLower();
+            if (string.IsNullOrWhiteSpace(searchText)) { LoadHistory(); return; } // поиск очищен — полный список, с ошибками и записями в обработке
             _displayedHistory.Clear();
             _historyLoadedCount = 0;
             
@@ -2106,7 +2107,7 @@ namespace VALBEREL.Views
                     if (confirm)
                     {
                         _displayedHistory.Remove(item);
-                        _sortedHistory.Remove(item);
+                        if (_sortedHistory.Remove(item)) _historyLoadedCount--; // следующая страница не пропустит запись
                         _allHistory.Remove(item);
                         _settingsService.DeleteFromHistory(item.Id);
 
@@ -2320,7 +2321,7 @@ namespace VALBEREL.Views
                     if (item != null)
                     {
                         _displayedHistory.Remove(item);
-                        _sortedHistory.Remove(item);
+                        if (_sortedHistory.Remove(item)) _historyLoadedCount--; // следующая страница не пропустит запись
                         _allHistory.Remove(item);
                         _settingsService.DeleteFromHistory(id);
 
@@ -2448,9 +2449,13 @@ namespace VALBEREL.Views
             var auth = AuthService.Instance;
             if (auth.IsAuthenticated && auth.CurrentUser != null)
             {
-                var refCode = string.IsNullOrEmpty(auth.CurrentUser.ReferralCode)
-                    ? auth.CurrentUser.Email?.GetHashCode().ToString("X8") ?? "GUEST"
-                    : auth.CurrentUser.ReferralCode;
+                var refCode = auth.CurrentUser.ReferralCode;
+                if (string.IsNullOrEmpty(refCode))
+                {
+                    // string.GetHashCode меняется от запуска к запуску — код из SHA-256 email одинаков всегда
+                    var email = auth.CurrentUser.Email;
+                    refCode = email == null ? "GUEST" : Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(email)), 0, 4);
+                }
                 ReferralLinkInput.Text = $"https://app.example/ref/{refCode}";
             }
             else

@@ -473,8 +473,11 @@ namespace VALBEREL.Views
                         ? await _process(src, "none", tab.Prompt, filter, true, false, null)
                         : await _process(src, tab.Tone, null, filter, true, false, tab.ExtraRules);
                 }
-                _results[key] = result ?? "";
-                if (_activeKey == key) ShowResult(_results[key]);
+                if (_activeKey == key) // за время запроса исходник или промпт сменились — такой результат устарел, не кэшируем
+                {
+                    _results[key] = result ?? "";
+                    ShowResult(_results[key]);
+                }
             }
             catch (Exception ex)
             {
@@ -934,8 +937,10 @@ namespace VALBEREL.Views
                 {
                     EditorSaveBtn.IsEnabled = false;
                     StatusText.Text = "Перевожу на английский перед сохранением…";
+                    var tab = _editingTab;
                     var translatedBack = await _translate(overrideText, "English", true);
                     EditorSaveBtn.IsEnabled = true;
+                    if (!ReferenceEquals(_editingTab, tab) || !_editingBuiltin) { StatusText.Text = ""; return; } // за время перевода редактор закрыли или открыли другой таб — не сохраняем
                     if (translatedBack == null) { StatusText.Text = "Не удалось перевести на английский — попробуйте ещё раз"; return; }
                     toSave = translatedBack;
                     StatusText.Text = "";
@@ -1029,8 +1034,7 @@ namespace VALBEREL.Views
         {
             try
             {
-                Clipboard.SetText(ResultBox.Text);
-                CopyBtn.Content = "Скопировано";
+                CopyBtn.Content = ClipboardCopyService.TryCopyText(ResultBox.Text) ? "Скопировано" : "Не скопировано";
             }
             catch { }
         }
@@ -1047,8 +1051,8 @@ namespace VALBEREL.Views
         private IntPtr ResizeHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             if (msg != 0x0084 /* WM_NCHITTEST */) return IntPtr.Zero;
-            var x = (short)(lParam.ToInt32() & 0xFFFF);
-            var y = (short)(lParam.ToInt32() >> 16 & 0xFFFF);
+            var x = (short)(lParam.ToInt64() & 0xFFFF);
+            var y = (short)(lParam.ToInt64() >> 16 & 0xFFFF);
             var pt = PointFromScreen(new Point(x, y));
             var width = ActualWidth;
             var height = ActualHeight;

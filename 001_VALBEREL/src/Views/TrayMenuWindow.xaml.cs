@@ -56,8 +56,8 @@ namespace VALBEREL.Views
 
             if (result == IntPtr.Zero)
             {
-                // Taskbar not found, assume bottom by default
-                return (TaskbarPosition.Bottom, default);
+                // Taskbar not found, assume bottom by default: its top edge is the bottom of the work area
+                return (TaskbarPosition.Bottom, new RECT { Top = System.Windows.Forms.SystemInformation.WorkingArea.Bottom });
             }
 
             var position = appBarData.uEdge switch
@@ -252,33 +252,35 @@ namespace VALBEREL.Views
             var screenHeight = SystemParameters.PrimaryScreenHeight;
 
             var (position, taskbar) = GetTaskbarInfo();
+            // Cursor and taskbar come in device pixels, the window is placed in device-independent units
+            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
 
             double newLeft, newTop;
 
             switch (position)
             {
                 case TaskbarPosition.Right:
-                    newLeft = taskbar.Left - Width - 5;
-                    newTop = Math.Min(y - ActualHeight / 2, screenHeight - ActualHeight - 10);
+                    newLeft = taskbar.Left / dpi.DpiScaleX - Width - 5;
+                    newTop = Math.Min(y / dpi.DpiScaleY - ActualHeight / 2, screenHeight - ActualHeight - 10);
                     newTop = Math.Max(10, newTop);
                     break;
 
                 case TaskbarPosition.Left:
-                    newLeft = taskbar.Right + 5;
-                    newTop = Math.Min(y - ActualHeight / 2, screenHeight - ActualHeight - 10);
+                    newLeft = taskbar.Right / dpi.DpiScaleX + 5;
+                    newTop = Math.Min(y / dpi.DpiScaleY - ActualHeight / 2, screenHeight - ActualHeight - 10);
                     newTop = Math.Max(10, newTop);
                     break;
 
                 case TaskbarPosition.Top:
-                    newLeft = Math.Min(x - Width / 2, screenWidth - Width - 10);
+                    newLeft = Math.Min(x / dpi.DpiScaleX - Width / 2, screenWidth - Width - 10);
                     newLeft = Math.Max(10, newLeft);
-                    newTop = taskbar.Bottom + 5;
+                    newTop = taskbar.Bottom / dpi.DpiScaleY + 5;
                     break;
 
                 default: // Bottom
-                    newLeft = Math.Min(x - Width / 2, screenWidth - Width - 10);
+                    newLeft = Math.Min(x / dpi.DpiScaleX - Width / 2, screenWidth - Width - 10);
                     newLeft = Math.Max(10, newLeft);
-                    newTop = taskbar.Top - ActualHeight - 5;
+                    newTop = taskbar.Top / dpi.DpiScaleY - ActualHeight - 5;
                     break;
             }
 
@@ -331,12 +333,14 @@ namespace VALBEREL.Views
             // Позиционируем подменю рядом с кнопкой
             var buttonScreenPos = _pendingSubmenuSource.PointToScreen(new Point(0, 0));
             var mainMenuScreenPos = this.PointToScreen(new Point(0, 0));
+            // PointToScreen даёт физические пиксели, окно подменю ставится в DIP
+            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
 
             // Подменю раскрывается вправо от кнопки, вровень с её верхом
-            var leftPos = buttonScreenPos.X + _pendingSubmenuSource.ActualWidth - 4;
-            var topPos = buttonScreenPos.Y - 6;
+            var leftPos = buttonScreenPos.X / dpi.DpiScaleX + _pendingSubmenuSource.ActualWidth - 4;
+            var topPos = buttonScreenPos.Y / dpi.DpiScaleY - 6;
 
-            _activeSubmenu.ShowAt(leftPos, topPos, mainMenuScreenPos.X);
+            _activeSubmenu.ShowAt(leftPos, topPos, mainMenuScreenPos.X / dpi.DpiScaleX);
         }
 
         private void CloseSubmenu()
@@ -377,6 +381,8 @@ namespace VALBEREL.Views
             {
                 if (!IsActive && (_activeSubmenu == null || !_activeSubmenu.IsActive))
                 {
+                    _isShowing = false;
+                    _lastHideTime = DateTime.Now;
                     CloseSubmenu();
                     Hide();
                 }
