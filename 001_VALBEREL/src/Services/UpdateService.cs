@@ -383,7 +383,7 @@ namespace VALBEREL.Services
                 UpdateReadyToInstall?.Invoke(this, EventArgs.Empty);
                 return true;
             }
-            catch (OperationCanceledException) when (_downloadCts!.IsCancellationRequested)
+            catch (OperationCanceledException) when (_downloadCts.IsCancellationRequested)
             {
                 State = UpdateState.Available;
                 return false;

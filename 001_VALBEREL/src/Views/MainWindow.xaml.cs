@@ -1554,9 +1554,7 @@ namespace VALBEREL.Views
             _displayedHistory.Clear();
             _historyLoadedCount = 0;
             
-            var filtered = string.IsNullOrWhiteSpace(searchText)
-                ? _allHistory
-                : _allHistory.Where(h => h.Text.ToLower().Contains(searchText));
+            var filtered = _allHistory.Where(h => h.Text.ToLower().Contains(searchText));
             
             _sortedHistory = filtered
                 .OrderBy(h => h.DateGroupSortKey)
