@@ -41,8 +41,8 @@ public partial class ClipboardHistoryWindow : Window
         CountText.Text = count switch
         {
             0 => "нет записей",
-            1 => "1 запись",
-            >= 2 and <= 4 => $"{count} записи",
+            _ when count % 10 == 1 && count % 100 != 11 => $"{count} запись",
+            _ when count % 10 is >= 2 and <= 4 && count % 100 is not (>= 12 and <= 14) => $"{count} записи",
             _ => $"{count} записей"
         };
 
