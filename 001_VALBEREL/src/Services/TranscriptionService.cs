@@ -534,8 +534,7 @@ public class TranscriptionService
                     }
                     catch { }
                 }
-                var isRetryable5xx = (int)response.StatusCode >= 500 ||
-                                     response.StatusCode == HttpStatusCode.RequestTimeout;
+                var isRetryable5xx = IsRetryableServerStatusCode(response.StatusCode);
                 Log($"Chunk {chunkNum}/{totalChunks} HTTP {(int)response.StatusCode} (retryable={isRetryable5xx}): {serverError ?? "gateway/server error"}");
 
                 return new TranscriptionResult
@@ -584,6 +583,15 @@ public class TranscriptionService
     {
         return statusCode == HttpStatusCode.Unauthorized ||
                statusCode == HttpStatusCode.TooManyRequests;
+    }
+
+    /// <summary>
+    /// 5xx и 408 повторяются; тело может быть HTML от шлюза.
+    /// </summary>
+    private static bool IsRetryableServerStatusCode(HttpStatusCode statusCode)
+    {
+        return (int)statusCode >= 500 ||
+               statusCode == HttpStatusCode.RequestTimeout;
     }
 
     public async Task<TranscriptionResult> TranscribeAsync(byte[] audioData, string audioFormat = "wav", string? prompt = null, string? translateTo = null, ToneStyle? toneStyle = null)
@@ -752,8 +760,7 @@ public class TranscriptionService
                     catch { /* HTML/plain text body — fallthrough */ }
                 }
 
-                var isRetryable5xx = (int)response.StatusCode >= 500 ||
-                                     response.StatusCode == HttpStatusCode.RequestTimeout;
+                var isRetryable5xx = IsRetryableServerStatusCode(response.StatusCode);
                 Log($"HTTP {(int)response.StatusCode} (attempt {attempt}/{maxRetries}, retryable={isRetryable5xx}): {serverError ?? "gateway/server error"}");
 
                 return new TranscriptionResult
@@ -1000,7 +1007,7 @@ public class TranscriptionService
             }
 
             // 5xx и 408 — retryable; тело может быть HTML от шлюза, JSON не разбираем.
-            if ((int)response.StatusCode >= 500 || response.StatusCode == HttpStatusCode.RequestTimeout)
+            if (IsRetryableServerStatusCode(response.StatusCode))
             {
                 Log($"Command Mode HTTP {(int)response.StatusCode} (attempt {attempt}/{maxRetries}): gateway/server error");
                 return new TranscriptionResult { Success = false, Error = $"Сервер временно недоступен (HTTP {(int)response.StatusCode}). Попробуйте ещё раз.", _isRetryable = true };
