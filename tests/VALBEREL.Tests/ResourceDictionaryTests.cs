@@ -55,7 +55,7 @@ public class ResourceDictionaryTests
     {
         var sln = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(sln.FullName, "VALBEREL.sln"))) sln = sln.Parent!;
-        var src = Path.Combine(sln.FullName, "001_VALBEREL", "src");
+        var src = Path.Combine(sln.FullName, "VALBEREL", "src");
 
         // Словарь на каждый язык LanguageDialog, с ключами и {n} русского.
         var codes = Regex.Matches(File.ReadAllText(Path.Combine(src, "Views", "LanguageDialog.xaml.cs")), @"\(""(\w+)"", ""[^""]+"", ""[^""]+""\)")
