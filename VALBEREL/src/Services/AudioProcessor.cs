@@ -134,7 +134,6 @@ public static class AudioProcessor
     {
         try
         {
-            var sw = System.Diagnostics.Stopwatch.StartNew();
             using var ms = new MemoryStream(wavData);
             using var reader = new WaveFileReader(ms);
             using var output = new MemoryStream();
@@ -142,7 +141,6 @@ public static class AudioProcessor
             {
                 reader.CopyTo(writer);
             }
-            sw.Stop();
             return output.ToArray();
         }
         catch (Exception)
@@ -163,12 +161,12 @@ public static class AudioProcessor
             using var ms = new MemoryStream(wavData);
             using var reader = new WaveFileReader(ms);
 
-            var wav = reader.WaveFormat;
-            int rate = wav.SampleRate;
-            if (wav.Encoding != WaveFormatEncoding.Pcm || wav.BitsPerSample != 16 || wav.Channels != 1
+            var fmt = reader.WaveFormat;
+            int rate = fmt.SampleRate;
+            if (fmt.Encoding != WaveFormatEncoding.Pcm || fmt.BitsPerSample != 16 || fmt.Channels != 1
                 || !(rate == 8000 || rate == 12000 || rate == 16000 || rate == 24000 || rate == 48000))
             {
-                Log("OPUS", $"FALLBACK: неподдерживаемый WAV ({rate}Hz, {wav.Channels}ch, {wav.BitsPerSample}bit, enc={wav.Encoding}) → MP3");
+                Log("OPUS", $"FALLBACK: неподдерживаемый WAV ({rate}Hz, {fmt.Channels}ch, {fmt.BitsPerSample}bit, enc={fmt.Encoding}) → MP3");
                 return null;
             }
             byte[] raw = new byte[reader.Length];
@@ -361,8 +359,7 @@ public static class AudioProcessor
             // Для записей длиннее 400 мс первые и последние 120 мс не учитываются:
             // транзиент включения микрофона и хвост записи не искажают percentile-метрику.
             int leadSkip = n > sr * 400 / 1000 ? sr * 120 / 1000 : 0;
-            int stemGuard = leadSkip;
-            int endLimit = Math.Max(stemGuard + 1, n - leadSkip);
+            int endLimit = Math.Max(leadSkip + 1, n - leadSkip);
             int win = Math.Max(1, sr * 20 / 1000);
 
             // Peak по 20ms окнам, после gate 100 на каждом окне. Окна тише gate
@@ -408,8 +405,7 @@ public static class AudioProcessor
             if (gain > maxGain) gain = maxGain;
 
             // Фактически применённый gain (после ограничения)
-            float appliedGainDb = 20f * MathF.Log10(gain);
-            LastNormalizationGainDb = appliedGainDb;
+            LastNormalizationGainDb = 20f * MathF.Log10(gain);
 
             // Soft knee: значения выше 27500 вместо жёсткого клипа
             // сжимаются через tanh — пики не сплющиваются в плоские полки.

@@ -284,8 +284,8 @@ namespace VALBEREL.Services
                 _waveIn.RecordingStopped += OnRecordingStoppedInternal;
                 
                 // Opening the device can hang; wait up to OpenTimeoutMs and abandon it otherwise
-                var startJob = _waveIn;
-                var task = Task.Run(() => startJob.StartRecording());
+                var waveIn = _waveIn;
+                var task = Task.Run(() => waveIn.StartRecording());
                 bool open;
                 try { open = task.Wait(OpenTimeoutMs); }
                 catch (AggregateException ex) { throw ex.InnerException ?? ex; }
@@ -601,7 +601,7 @@ namespace VALBEREL.Services
         private const int PaddingBufferFrames = 6;
         /// <summary>
         /// Processes streaming audio with Voice Activity Detection
-        /// Implements Option A: Pause Threshold + Padding Buffer
+        /// Pause Threshold + Padding Buffer
         /// </summary>
         private void ProcessStreamingVAD(byte[] buffer, int bytesRecorded)
         {
@@ -982,8 +982,6 @@ namespace VALBEREL.Services
             
             try
             {
-                var swVad = System.Diagnostics.Stopwatch.StartNew();
-                
                 // Parse WAV header
                 using var wavStream = new MemoryStream(wavData);
                 using var reader = new WaveFileReader(wavStream);
@@ -1088,18 +1086,17 @@ namespace VALBEREL.Services
                 }
                 
                 // Merge segments shorter than MinChunkDurationMs with the previous one
-                int minSegmentFrames = minChunkFrames;
                 var mergedSegments = new List<(int start, int end)>();
                 foreach (var seg in segments)
                 {
                     int segDuration = seg.end - seg.start;
-                    if (segDuration < minSegmentFrames && mergedSegments.Count > 0)
+                    if (segDuration < minChunkFrames && mergedSegments.Count > 0)
                     {
                         // Merge with previous segment
                         var last = mergedSegments[mergedSegments.Count - 1];
                         mergedSegments[mergedSegments.Count - 1] = (last.start, seg.end);
                     }
-                    else if (segDuration >= minSegmentFrames)
+                    else if (segDuration >= minChunkFrames)
                     {
                         mergedSegments.Add(seg);
                     }
@@ -1148,9 +1145,6 @@ namespace VALBEREL.Services
                     writer.Flush();
                     chunks.Add(chunkStream.ToArray());
                 }
-                
-                swVad.Stop();
-                var chunkDurationSec = (float)allSamples.Count / sampleRate;
                 
                 return chunks;
             }
@@ -1238,7 +1232,7 @@ namespace VALBEREL.Services
                 Buffer.BlockCopy(pcmBytes, 0, pcm, 0, sampleCount * 2);
                 var encoder = new OpusEncoder(format.SampleRate, 1, OpusApplication.OPUS_APPLICATION_VOIP)
                 {
-                    Bitrate = (int)SettingsService.OpusBitrate
+                    Bitrate = SettingsService.OpusBitrate
                 };
                 using var outStream = new MemoryStream();
                 var oggWriter = new OpusOggWriteStream(encoder, outStream, null, 0);
@@ -1450,11 +1444,11 @@ namespace VALBEREL.Services
             byte[] data = _overlapPcm.GetBuffer();
             
             // Skip windows that contain no speech
-            int perfpeak = PeakOfPcm(data, (int)start, (int)length);
-            if (perfpeak < SilentWindowPeak)
+            int windowPeak = PeakOfPcm(data, (int)start, (int)length);
+            if (windowPeak < SilentWindowPeak)
             {
                 _overlapSeq++;
-                LogToFile($"Overlap chunk #{_overlapSeq} ПРОПУЩЕН: речи нет (пик {perfpeak} < {SilentWindowPeak}), {durSec:F1}s");
+                LogToFile($"Overlap chunk #{_overlapSeq} ПРОПУЩЕН: речи нет (пик {windowPeak} < {SilentWindowPeak}), {durSec:F1}s");
                 return;
             }
             

@@ -195,18 +195,18 @@ namespace VALBEREL.Services
             try
             {
                 using var cts = new System.Threading.CancellationTokenSource(timeout);
-                using var directReq = makeRequest();
-                return await _httpClient.SendAsync(directReq, cts.Token).ConfigureAwait(false);
+                using var request = makeRequest();
+                return await _httpClient.SendAsync(request, cts.Token).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
             {
                 // Создаём новый запрос и отправляем через прямой клиент (UseProxy=false).
                 Log($"Primary request failed ({ex.GetType().Name}: {ex.Message}), retrying directly without system proxy...");
-                using var cts2 = new System.Threading.CancellationTokenSource(timeout);
+                using var cts = new System.Threading.CancellationTokenSource(timeout);
                 using var directReq = makeRequest();
-                var resp2 = await _directHttpClient.SendAsync(directReq, cts2.Token).ConfigureAwait(false);
+                var response = await _directHttpClient.SendAsync(directReq, cts.Token).ConfigureAwait(false);
                 _bypassDeadProxy = true;
-                return resp2;
+                return response;
             }
         }
 

@@ -145,8 +145,7 @@ namespace VALBEREL.Services
 
             _tempDirectory = Path.Combine(Path.GetTempPath(), "VALBEREL_Update");
 
-            var currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
-            CurrentVersion = currentVersion ?? new Version(0, 0, 0);
+            CurrentVersion = Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0);
 
             CheckPendingUpdateMarker();
         }

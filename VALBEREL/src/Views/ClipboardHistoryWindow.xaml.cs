@@ -31,13 +31,13 @@ public partial class ClipboardHistoryWindow : Window
     private void RefreshList()
     {
         // Только буфер обмена (без транскрипций)
-        var transcriptions = _historyService.History
+        var clipboardEntries = _historyService.History
             .Where(e => e.Source == ClipboardSource.Clipboard && !e.IsFailed)
             .ToList();
 
-        HistoryList.ItemsSource = transcriptions;
+        HistoryList.ItemsSource = clipboardEntries;
 
-        var count = transcriptions.Count;
+        var count = clipboardEntries.Count;
         CountText.Text = count switch
         {
             0 => "нет записей",
