@@ -7,5 +7,5 @@ public class TranscriptionResult
     public string? Error { get; set; }
 
     // Ошибка временная (таймаут, сеть, 5xx/408) — запрос можно повторить
-    internal bool _isRetryable;
+    internal bool IsRetryable;
 }

@@ -446,7 +446,7 @@ public class TranscriptionService
         while (attempt <= maxRetries)
         {
             var result = await TranscribeChunkAsyncInternal(audioData, audioFormat, chunkNum, totalChunks, settings, attempt, maxRetries);
-            if (result.Success || !result._isRetryable || attempt >= maxRetries) return result;
+            if (result.Success || !result.IsRetryable || attempt >= maxRetries) return result;
 
             var delay = 1000 + attempt * 500;
             Log($"Chunk {chunkNum}/{totalChunks} retry {attempt + 1}/{maxRetries}: waiting {delay}ms...");
@@ -541,7 +541,7 @@ public class TranscriptionService
                 {
                     Success = false,
                     Error = serverError ?? $"Сервер распознавания временно недоступен (HTTP {(int)response.StatusCode}). Попробуйте ещё раз.",
-                    _isRetryable = isRetryable5xx
+                    IsRetryable = isRetryable5xx
                 };
             }
 
@@ -562,12 +562,12 @@ public class TranscriptionService
         catch (TaskCanceledException ex)
         {
             Log($"Chunk {chunkNum}/{totalChunks} TIMEOUT (attempt {attempt}/{maxRetries}): {ex.Message}");
-            return new TranscriptionResult { Success = false, Error = ex.Message, _isRetryable = true };
+            return new TranscriptionResult { Success = false, Error = ex.Message, IsRetryable = true };
         }
         catch (HttpRequestException ex)
         {
             Log($"Chunk {chunkNum}/{totalChunks} HTTP ERROR (attempt {attempt}/{maxRetries}): {ex.Message}");
-            return new TranscriptionResult { Success = false, Error = ex.Message, _isRetryable = true };
+            return new TranscriptionResult { Success = false, Error = ex.Message, IsRetryable = true };
         }
         catch (Exception ex)
         {
@@ -604,7 +604,7 @@ public class TranscriptionService
         while (attempt <= maxRetries)
         {
             var result = await TranscribeAsyncInternal(audioData, audioFormat, prompt, settings, attempt, maxRetries, translateTo);
-            if (result.Success || !result._isRetryable || attempt >= maxRetries) return result;
+            if (result.Success || !result.IsRetryable || attempt >= maxRetries) return result;
 
             var delay = 1000 + attempt * 500;
             Log($"Retry {attempt + 1}/{maxRetries}: waiting {delay}ms before next attempt...");
@@ -767,7 +767,7 @@ public class TranscriptionService
                 {
                     Success = false,
                     Error = serverError ?? $"Сервер распознавания временно недоступен (HTTP {(int)response.StatusCode}). Попробуйте ещё раз.",
-                    _isRetryable = isRetryable5xx
+                    IsRetryable = isRetryable5xx
                 };
             }
 
@@ -804,12 +804,12 @@ public class TranscriptionService
         catch (TaskCanceledException ex)
         {
             Log($"TIMEOUT (attempt {attempt}/{maxRetries}): {ex.Message}");
-            return new TranscriptionResult { Success = false, Error = "Превышено время ожидания ответа (таймаут)", _isRetryable = true };
+            return new TranscriptionResult { Success = false, Error = "Превышено время ожидания ответа (таймаут)", IsRetryable = true };
         }
         catch (HttpRequestException ex)
         {
             Log($"HTTP ERROR (attempt {attempt}/{maxRetries}): {ex.Message}\nInner: {ex.InnerException?.Message}");
-            return new TranscriptionResult { Success = false, Error = "Ошибка подключения: " + ex.Message, _isRetryable = true };
+            return new TranscriptionResult { Success = false, Error = "Ошибка подключения: " + ex.Message, IsRetryable = true };
         }
         catch (Exception ex)
         {
@@ -896,7 +896,7 @@ public class TranscriptionService
         while (attempt <= maxRetries)
         {
             var result = await ProcessCommandAsyncInternal(audioData, audioFormat, context, settings, attempt, maxRetries);
-            if (result.Success || !result._isRetryable || attempt >= maxRetries) return result;
+            if (result.Success || !result.IsRetryable || attempt >= maxRetries) return result;
 
             var delay = 1000 + attempt * 500;
             Log($"Command Mode retry {attempt + 1}/{maxRetries}: waiting {delay}ms...");
@@ -1010,7 +1010,7 @@ public class TranscriptionService
             if (IsRetryableServerStatusCode(response.StatusCode))
             {
                 Log($"Command Mode HTTP {(int)response.StatusCode} (attempt {attempt}/{maxRetries}): gateway/server error");
-                return new TranscriptionResult { Success = false, Error = $"Сервер временно недоступен (HTTP {(int)response.StatusCode}). Попробуйте ещё раз.", _isRetryable = true };
+                return new TranscriptionResult { Success = false, Error = $"Сервер временно недоступен (HTTP {(int)response.StatusCode}). Попробуйте ещё раз.", IsRetryable = true };
             }
 
             var result = JsonConvert.DeserializeObject<SecureApiResponse>(responseContent);
@@ -1033,12 +1033,12 @@ public class TranscriptionService
         catch (TaskCanceledException ex)
         {
             Log($"Command Mode TIMEOUT (attempt {attempt}/{maxRetries}): {ex.Message}");
-            return new TranscriptionResult { Success = false, Error = "Превышено время ожидания", _isRetryable = true };
+            return new TranscriptionResult { Success = false, Error = "Превышено время ожидания", IsRetryable = true };
         }
         catch (HttpRequestException ex)
         {
             Log($"Command Mode HTTP ERROR (attempt {attempt}/{maxRetries}): {ex.Message}");
-            return new TranscriptionResult { Success = false, Error = "Ошибка подключения: " + ex.Message, _isRetryable = true };
+            return new TranscriptionResult { Success = false, Error = "Ошибка подключения: " + ex.Message, IsRetryable = true };
         }
         catch (Exception ex)
         {

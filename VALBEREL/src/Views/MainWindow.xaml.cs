@@ -317,11 +317,11 @@ namespace VALBEREL.Views
             PushToTalkInput.Text = pttHotkey;
             RepeatInsertInput.Text = FormatHotkey(settings.RepeatInsertKey, settings.RepeatInsertModifiers);
             CurrentHotkeyDisplay.Text = pttHotkey;
-            ToggleHotkeyDisplay.Text = (settings.ToggleRecordKey != Key.None && settings.ToggleRecordKey != Key.None)
+            ToggleHotkeyDisplay.Text = settings.ToggleRecordKey != Key.None
                 ? FormatHotkey(settings.ToggleRecordKey, settings.ToggleRecordModifiers) : "Не назначена";
-            TranslateHotkeyDisplay.Text = (settings.RepeatInsertKey != Key.None && settings.RepeatInsertKey != Key.None)
+            TranslateHotkeyDisplay.Text = settings.RepeatInsertKey != Key.None
                 ? FormatHotkey(settings.RepeatInsertKey, settings.RepeatInsertModifiers) : "Не назначена";
-            PasteLastHotkeyDisplay.Text = (settings.PasteLastKey != Key.None && settings.PasteLastKey != Key.None)
+            PasteLastHotkeyDisplay.Text = settings.PasteLastKey != Key.None
                 ? FormatHotkey(settings.PasteLastKey, settings.PasteLastModifiers) : "Не назначена";
 
             var currentLang = LocalizationService.GetLanguageCode(LocalizationService.Instance.CurrentLanguage);
@@ -404,7 +404,7 @@ namespace VALBEREL.Views
             if (settings.PerAppStylesEnabled) BuildPerAppStylesUI(settings);
         }
 
-        // Список «рекомендуемых» приложений для подбора правил (имя exe, отображаемое имя)
+        // Список «рекомендуемых» приложений для подбора правил (отображаемое имя, имя exe)
         private static readonly CuratedApp[] CuratedApps = new[]
         {
             new CuratedApp("Telegram", "telegram.exe", ToneStyle.Readable),
@@ -622,17 +622,16 @@ namespace VALBEREL.Views
             }
 
             var pttHotkey = FormatHotkey(settings.PushToTalkKey, settings.PushToTalkModifiers);
-            var insertHotkey = FormatHotkey(settings.RepeatInsertKey, settings.RepeatInsertModifiers);
             PushToTalkInput.Text = pttHotkey;
-            RepeatInsertInput.Text = insertHotkey;
+            RepeatInsertInput.Text = FormatHotkey(settings.RepeatInsertKey, settings.RepeatInsertModifiers);
             CurrentHotkeyDisplay.Text = pttHotkey;
-            ToggleHotkeyDisplay.Text = (settings.ToggleRecordKey != Key.None && settings.ToggleRecordKey != Key.None)
+            ToggleHotkeyDisplay.Text = settings.ToggleRecordKey != Key.None
                 ? FormatHotkey(settings.ToggleRecordKey, settings.ToggleRecordModifiers)
                 : "Не назначена";
-            TranslateHotkeyDisplay.Text = (settings.RepeatInsertKey != Key.None && settings.RepeatInsertKey != Key.None)
+            TranslateHotkeyDisplay.Text = settings.RepeatInsertKey != Key.None
                 ? FormatHotkey(settings.RepeatInsertKey, settings.RepeatInsertModifiers)
                 : "Не назначена";
-            PasteLastHotkeyDisplay.Text = (settings.PasteLastKey != Key.None && settings.PasteLastKey != Key.None)
+            PasteLastHotkeyDisplay.Text = settings.PasteLastKey != Key.None
                 ? FormatHotkey(settings.PasteLastKey, settings.PasteLastModifiers)
                 : "Не назначена";
 
@@ -1948,8 +1947,7 @@ namespace VALBEREL.Views
 
                     if (oggBytes != null && oggBytes.Length > 0)
                     {
-                        var tempDir = Path.GetTempPath();
-                        tempOggPath = Path.Combine(tempDir, $"{Guid.NewGuid():N}.ogg");
+                        tempOggPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.ogg");
                         await File.WriteAllBytesAsync(tempOggPath, oggBytes);
                         sourcePath = tempOggPath;
                         displayFileName = Path.GetFileName(dlg.FileName);
