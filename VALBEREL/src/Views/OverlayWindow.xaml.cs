@@ -63,7 +63,7 @@ namespace VALBEREL.Views
         private const int WS_EX_NOACTIVATE = 0x08000000;
 
         // Отступ мини-бара от края рабочей области
-        private const double BottomMargin = 16;
+        private const double EdgeMargin = 16;
 
         public Func<bool>? ShouldHideWhenIdle { get; set; }
 
@@ -172,10 +172,10 @@ namespace VALBEREL.Views
             var w = SystemParameters.WorkArea;
             return _dockEdge switch
             {
-                "top" => (w.Left + w.Width / 2, w.Top + BottomMargin),
-                "left" => (w.Left + BottomMargin, w.Top + w.Height / 2),
-                "right" => (w.Right - BottomMargin, w.Top + w.Height / 2),
-                _ => (w.Left + w.Width / 2, w.Bottom - BottomMargin)
+                "top" => (w.Left + w.Width / 2, w.Top + EdgeMargin),
+                "left" => (w.Left + EdgeMargin, w.Top + w.Height / 2),
+                "right" => (w.Right - EdgeMargin, w.Top + w.Height / 2),
+                _ => (w.Left + w.Width / 2, w.Bottom - EdgeMargin)
             };
         }
 

@@ -44,7 +44,7 @@ namespace VALBEREL.Views
         }
 
         private readonly Func<string, string, string, bool, bool, bool, string, Task<string>> _process; // (text, tone, customPrompt, filter, sameLanguage, dontChangeMeaning, extraRules) -> result
-        private readonly Func<string, string, bool, Task<string>> _translate;  // (text, targetLanguage, translate) -> translated (or null)
+        private readonly Func<string, string, bool, Task<string>> _translate;  // (text, targetLanguage, literal) -> translated (or null)
         private readonly Action<string> _onReplace;
         private readonly SettingsService _settings;
 
@@ -282,9 +282,9 @@ namespace VALBEREL.Views
             // видимый с ним, чтобы подсветка не пропала.
             if (_activeKey != null && hidden.Any(t => t.Key == _activeKey) && visible.Count > 0)
             {
-                var vidx = hidden.FindIndex(t => t.Key == _activeKey);
-                var vswap = visible.Count - 1;
-                (visible[vswap], hidden[vidx]) = (hidden[vidx], visible[vswap]);
+                var hiddenIdx = hidden.FindIndex(t => t.Key == _activeKey);
+                var lastVisibleIdx = visible.Count - 1;
+                (visible[lastVisibleIdx], hidden[hiddenIdx]) = (hidden[hiddenIdx], visible[lastVisibleIdx]);
             }
 
             foreach (var tab in visible) TabsPanel.Children.Add(BuildTabButton(tab));
@@ -562,9 +562,9 @@ namespace VALBEREL.Views
             var sourceTab = _tabs.FirstOrDefault(t => t.Key == sourceKey);
             // Без цели в _tabs FindIndex вернул бы -1, и List.Insert бросил бы ArgumentOutOfRangeException.
             if (sourceTab == null || !_tabs.Any(t => t.Key == targetKey)) return;
-            var dropLeft = e.GetPosition(b).X > b.ActualWidth / 2;
+            var dropAfter = e.GetPosition(b).X > b.ActualWidth / 2;
             _tabs.Remove(sourceTab);
-            var ti = _tabs.FindIndex(t => t.Key == targetKey) + (dropLeft ? 1 : 0);
+            var ti = _tabs.FindIndex(t => t.Key == targetKey) + (dropAfter ? 1 : 0);
             _tabs.Insert(ti, sourceTab);
             PersistTabs();
             RenderTabs();
@@ -749,7 +749,7 @@ namespace VALBEREL.Views
             ModalDeleteBtn.Visibility = tab == null ? Visibility.Collapsed : Visibility.Visible;
             ModalOverlay.Visibility = Visibility.Visible;
             UpdateEditorWatermarks();
-            (string.IsNullOrEmpty(EditNameBox.Text) ? (Control)EditNameBox : EditPromptBox).Focus();
+            (string.IsNullOrEmpty(EditNameBox.Text) ? EditNameBox : EditPromptBox).Focus();
         }
 
         // Редактор промпта встроенного таба: текст дефолтного (или уже переопределённого) промпта,
@@ -767,7 +767,7 @@ namespace VALBEREL.Views
 
             // Сначала показываем английский промпт (переопределение или дефолт); перевод на язык интерфейса
             // берётся из кэша или запрашивается и кэшируется по английскому тексту.
-            var english = tab.Prompt ?? (BuiltinTonePromptDefaults.Values.TryGetValue(tab.Tone, out var e) ? e : "");
+            var english = tab.Prompt ?? (BuiltinTonePromptDefaults.Values.TryGetValue(tab.Tone, out var defaultPrompt) ? defaultPrompt : "");
             EditPromptBox.Text = english;
             _editingBuiltinBoxIsEnglish = true;
             ToggleOriginalBtn.Visibility = Visibility.Collapsed;
@@ -840,7 +840,7 @@ namespace VALBEREL.Views
             if (s != null)
             {
                 s.BuiltinToneOverrides.TryGetValue(tone, out var overrideText);
-                english = overrideText ?? (BuiltinTonePromptDefaults.Values.TryGetValue(tone, out var dv) ? dv : "");
+                english = overrideText ?? (BuiltinTonePromptDefaults.Values.TryGetValue(tone, out var defaultPrompt) ? defaultPrompt : "");
                 var cacheKey = BuiltinTonePromptDefaults.CacheKey(tone, uiLang, english);
                 s.BuiltinTonePromptTranslationCache.TryGetValue(cacheKey, out cachedTranslation);
             }
